@@ -265,10 +265,10 @@ public class MainWindowViewModel : ViewModelBase
             // Unsubscribe before closing so an expiry during the switch to login does not open a
             // second login window.
             _apiService.SessionExpired -= OnSessionExpired;
+            new LoginWindow(_apiService).Show();
             // Assumes the main window is the first in the application's window list; closing a
             // different window here would leave the shell open.
             System.Windows.Application.Current.Windows[0]?.Close();
-            new LoginWindow(_apiService).Show();
         }
     }
 
@@ -286,7 +286,7 @@ public class MainWindowViewModel : ViewModelBase
     {
         await Services.DialogService.ShowErrorAsync(
             "MainDialog", "Сессия истекла, войдите снова", "Сессия истекла");
-        System.Windows.Application.Current.Windows[0]?.Close();
         new LoginWindow(_apiService).Show();
+        System.Windows.Application.Current.Windows[0]?.Close();
     }
 }

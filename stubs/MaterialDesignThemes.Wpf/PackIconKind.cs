@@ -1,0 +1,9 @@
+// Stand-in for MaterialDesignThemes' PackIconKind: only the values the desktop uses.
+namespace MaterialDesignThemes.Wpf;
+
+public enum PackIconKind
+{
+    AlertCircle,
+    HelpCircleOutline,
+    Pencil
+}
