@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows.Input;
 using FurnitureCrm.Core.Models;
 using FurnitureCrm.Core.Services;
-using FurnitureCrm.Desktop.Commands;
 using FurnitureCrm.Desktop.Services;
 
 namespace FurnitureCrm.Desktop.ViewModels
@@ -475,11 +474,9 @@ namespace FurnitureCrm.Desktop.ViewModels
             decimal? estimated = null;
             if (!string.IsNullOrWhiteSpace(EstimatedAmountText))
             {
-                // Number style accepts thousands separators and a leading sign, using the
-                // invariant culture. "1,500.50" parses as 1500.50, but the comma-decimal form
-                // "1500,50" is rejected because of the comma. A blank field means no amount
-                // (null), not zero.
-                if (!decimal.TryParse(EstimatedAmountText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
+                // The project's parser takes a decimal comma or dot: "1500,50" and "1500.50" both
+                // give 1500.50. A blank field means no amount (null), not zero.
+                if (!InputParsing.TryParseDecimal(EstimatedAmountText, out var v))
                 {
                     ErrorMessage = "Некорректная сумма заказа";
                     return;
@@ -490,7 +487,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             decimal? prepayment = null;
             if (!string.IsNullOrWhiteSpace(PrepaymentText))
             {
-                if (!decimal.TryParse(PrepaymentText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
+                if (!InputParsing.TryParseDecimal(PrepaymentText, out var v))
                 {
                     ErrorMessage = "Некорректная сумма предоплаты";
                     return;

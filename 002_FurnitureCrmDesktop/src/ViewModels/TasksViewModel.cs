@@ -20,7 +20,7 @@ namespace FurnitureCrm.Desktop.ViewModels
         private string _statusText = "";
 
         public string[] DepartmentFilters { get; } =
-            DepartmentCatalog.Instance.FilterCodes(extended: false);
+            DepartmentCatalog.Instance.FilterCodes(withManagement: false);
         /// <summary>
         /// These codes are what gets sent as the status filter, apart from "all".
         /// </summary>
