@@ -18,15 +18,15 @@ namespace FurnitureCrm.Desktop.ViewModels
             Columns = new[]
             {
                 new ReportColumn("Категория", "category"),
-                new ReportColumn("Позиция", "item", Main: true),
-                new ReportColumn("Партия №", "lot", "N0", NumberColumn: true),
-                new ReportColumn("Остаток", "balance", "N2", NumberColumn: true),
+                new ReportColumn("Позиция", "item", star: true),
+                new ReportColumn("Партия №", "lot", "N0", right: true),
+                new ReportColumn("Остаток", "balance", "N2", right: true),
                 new ReportColumn("Ед.", "unit"),
-                new ReportColumn("Цена, ₽", "price", "N2", NumberColumn: true),
-                new ReportColumn("Стоимость, ₽", "value", "N2", NumberColumn: true),
+                new ReportColumn("Цена, ₽", "price", "N2", right: true),
+                new ReportColumn("Стоимость, ₽", "value", "N2", right: true),
                 new ReportColumn("Поставщик", "supplier"),
                 new ReportColumn("Последнее движение", "last", "dd.MM.yyyy"),
-                new ReportColumn("Без движения, дн.", "idle", "N0", NumberColumn: true),
+                new ReportColumn("Без движения, дн.", "idle", "N0", right: true),
             };
         }
 

@@ -15,17 +15,17 @@ namespace FurnitureCrm.Desktop.ViewModels
         {
             Columns = new[]
             {
-                new ReportColumn("Материал", "name", Main: true),
+                new ReportColumn("Материал", "name", star: true),
                 new ReportColumn("Ед.", "unit"),
-                new ReportColumn("Нужно", "to_buy", "N2", NumberColumn: true),
-                new ReportColumn("Свободно на складе", "free", "N2", NumberColumn: true),
-                new ReportColumn("Дефицит", "shortage", "N2", NumberColumn: true),
-                new ReportColumn("Заказано, ждём", "ordered", "N2", NumberColumn: true),
-                new ReportColumn("Заказов", "orders", "N0", NumberColumn: true),
+                new ReportColumn("Нужно", "to_buy", "N2", right: true),
+                new ReportColumn("Свободно на складе", "free", "N2", right: true),
+                new ReportColumn("Дефицит", "shortage", "N2", right: true),
+                new ReportColumn("Заказано, ждём", "ordered", "N2", right: true),
+                new ReportColumn("Заказов", "orders", "N0", right: true),
                 new ReportColumn("Ближайший срок", "deadline", "dd.MM.yyyy"),
-                new ReportColumn("Дней до срока", "days", "N0", NumberColumn: true),
+                new ReportColumn("Дней до срока", "days", "N0", right: true),
                 new ReportColumn("Что делать", "action"),
-                new ReportColumn("Дефицит, ₽", "sum", "N0", NumberColumn: true),
+                new ReportColumn("Дефицит, ₽", "sum", "N0", right: true),
             };
         }
 

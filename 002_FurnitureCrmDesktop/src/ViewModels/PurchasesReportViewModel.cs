@@ -25,17 +25,17 @@ namespace FurnitureCrm.Desktop.ViewModels
         {
             Columns = new[]
             {
-                new ReportColumn("Заказ №", "order", "N0", NumberColumn: true),
+                new ReportColumn("Заказ №", "order", "N0", right: true),
                 new ReportColumn("Клиент", "client"),
                 new ReportColumn("Срок заказа", "deadline", "dd.MM.yyyy"),
-                new ReportColumn("Материал", "name", Main: true),
-                new ReportColumn("Кол-во", "qty", "N2", NumberColumn: true),
+                new ReportColumn("Материал", "name", star: true),
+                new ReportColumn("Кол-во", "qty", "N2", right: true),
                 new ReportColumn("Ед.", "unit"),
                 new ReportColumn("Статус", "status"),
                 new ReportColumn("Поставщик", "supplier"),
                 new ReportColumn("Ожидается", "expected", "dd.MM.yyyy"),
-                new ReportColumn("Просрочка, дн.", "late", "N0", NumberColumn: true),
-                new ReportColumn("Сумма, ₽", "sum", "N2", NumberColumn: true),
+                new ReportColumn("Просрочка, дн.", "late", "N0", right: true),
+                new ReportColumn("Сумма, ₽", "sum", "N2", right: true),
             };
         }
 

@@ -162,7 +162,7 @@ public class StockItemEditViewModel : ViewModelBase
                 item = await _apiService.CreateStockItemAsync(new StockItemCreate
                 {
                     CategoryId = SelectedCategory.Id,
-                    Name = NullIfBlank(Name),
+                    Name = name,
                     Unit = unit,
                     Collection = collection,
                     Variant = variant,
