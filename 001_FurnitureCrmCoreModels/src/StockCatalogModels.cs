@@ -89,35 +89,11 @@ public class StockItemCreate
     public string? Notes { get; set; }
 }
 
-public class StockItemUpdate
+/// <summary>
+/// The whole item as the edit window sends it; the name is always given here.
+/// </summary>
+public class StockItemUpdate : StockItemCreate
 {
-    [JsonPropertyName("category_id")]
-    public int CategoryId { get; set; }
-
-    [JsonPropertyName("name")]
-    public string Name { get; set; } = string.Empty;
-
-    [JsonPropertyName("unit")]
-    public string Unit { get; set; } = string.Empty;
-
-    [JsonPropertyName("collection")]
-    public string? Collection { get; set; }
-
-    [JsonPropertyName("variant")]
-    public string? Variant { get; set; }
-
-    [JsonPropertyName("sku")]
-    public string? Sku { get; set; }
-
-    [JsonPropertyName("density_kg_m3")]
-    public decimal? DensityKgM3 { get; set; }
-
-    [JsonPropertyName("hardness_kpa")]
-    public decimal? HardnessKpa { get; set; }
-
-    [JsonPropertyName("notes")]
-    public string? Notes { get; set; }
-
     [JsonPropertyName("is_active")]
     public bool IsActive { get; set; }
 }

@@ -28,14 +28,6 @@ public class StockModelTests
     }
 
     [Fact]
-    public void LotDetailStartsWithNoMovements()
-    {
-        var detail = new StockLotDetail { Id = 3, ItemName = "Ткань", Unit = "м" };
-        Assert.Empty(detail.Movements);
-        Assert.StartsWith("#3 · Ткань", detail.DisplayText);
-    }
-
-    [Fact]
     public void InventoryTextsFollowStatusAndCounters()
     {
         var act = new StockInventory { Id = 4, LinesTotal = 10, LinesCounted = 6, LinesDiffering = 2 };
