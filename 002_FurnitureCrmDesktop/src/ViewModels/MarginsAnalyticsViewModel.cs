@@ -86,17 +86,17 @@ public class MarginsAnalyticsViewModel : ViewModelBase
             ? $" ({t.GetProperty("margin_pct").GetDouble():0.#}%)" : "";
         Table.Fill(new[]
         {
-            new ReportColumn("Заказ №", "id", "N0", alignRight: true),
-            new ReportColumn("Клиент", "client", wrap: true),
+            new ReportColumn("Заказ №", "id", "N0", right: true),
+            new ReportColumn("Клиент", "client", star: true),
             new ReportColumn("Принят", "accepted", "dd.MM.yyyy"),
             new ReportColumn("Статус", "status"),
-            new ReportColumn("Цена, ₽", "price", "N0", alignRight: true),
-            new ReportColumn("Материалы, ₽", "materials", "N0", alignRight: true),
-            new ReportColumn("Работы, ₽", "works", "N0", alignRight: true),
-            new ReportColumn("Прочее, ₽", "other", "N0", alignRight: true),
-            new ReportColumn("Себестоимость, ₽", "cost", "N0", alignRight: true),
-            new ReportColumn("Маржа, ₽", "margin", "N0", alignRight: true),
-            new ReportColumn("Маржа, %", "pct", "N1", alignRight: true),
+            new ReportColumn("Цена, ₽", "price", "N0", right: true),
+            new ReportColumn("Материалы, ₽", "materials", "N0", right: true),
+            new ReportColumn("Работы, ₽", "works", "N0", right: true),
+            new ReportColumn("Прочее, ₽", "other", "N0", right: true),
+            new ReportColumn("Себестоимость, ₽", "cost", "N0", right: true),
+            new ReportColumn("Маржа, ₽", "margin", "N0", right: true),
+            new ReportColumn("Маржа, %", "pct", "N1", right: true),
             new ReportColumn("Заметка", "note"),
         }, rows,
             $"Заказов: {t.GetProperty("orders").GetInt32()} (с ценой {t.GetProperty("priced_orders").GetInt32()}) · " +

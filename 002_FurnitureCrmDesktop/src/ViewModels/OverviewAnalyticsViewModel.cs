@@ -84,21 +84,21 @@ public class OverviewAnalyticsViewModel : ViewModelBase
             int estimated = (int)P(cur, "estimated_orders");
             Cards.Add(new MetricCard("Выручка", Rub(revenue),
                 estimated > 0 ? $"сумма заказов · по оценке {estimated} из {orders}" : "сумма заказов периода",
-                Chg("revenue"), invert: true, hasPrev));
+                Chg("revenue"), goodWhenUp: true, hasPrev));
             Cards.Add(new MetricCard("Оплачено клиентами", Rub(P(cur, "paid")),
-                "по отметкам об оплате", Chg("paid"), invert: true, hasPrev));
+                "по отметкам об оплате", Chg("paid"), goodWhenUp: true, hasPrev));
             Cards.Add(new MetricCard("Ещё не оплачено", Rub(P(cur, "debt")),
-                "долг клиентов по заказам периода", null, invert: true, false));
+                "долг клиентов по заказам периода", null, goodWhenUp: true, false));
             Cards.Add(new MetricCard("Заказов принято", P(cur, "orders_count").ToString("0"),
-                "средний чек " + Rub(P(cur, "avg_check")), Chg("orders_count"), invert: true, hasPrev));
+                "средний чек " + Rub(P(cur, "avg_check")), Chg("orders_count"), goodWhenUp: true, hasPrev));
             Cards.Add(new MetricCard("Работы (выполнено)", Rub(P(cur, "works")),
                 $"заданий выполнено: {P(cur, "tasks_completed"):0}", Chg("works"), null, hasPrev));
             Cards.Add(new MetricCard("Закупки материалов", Rub(P(cur, "materials")),
                 "по приёмке на склад (из «Финансов»)", Chg("materials"), null, hasPrev));
             Cards.Add(new MetricCard("Прочие расходы", Rub(P(cur, "other")),
-                "аренда, инструмент и т.п.", null, invert: true, false));
+                "аренда, инструмент и т.п.", null, goodWhenUp: true, false));
             Cards.Add(new MetricCard("Оценочный результат", Rub(result),
-                $"рентабельность {margin:0.#}% (оценка)", Chg("result"), invert: true, hasPrev));
+                $"рентабельность {margin:0.#}% (оценка)", Chg("result"), goodWhenUp: true, hasPrev));
 
             // The comparison line needs both a previous period and its actual date range;
             // otherwise only the all-time preset gets an explanatory note.

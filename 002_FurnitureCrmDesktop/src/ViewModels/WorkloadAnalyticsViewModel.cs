@@ -81,7 +81,7 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
             // Names are reversed together with the values so that index p in the row series maps
             // to the same master; the first master (from the ten taken) ends up at the last index.
             var masterNames = mastersTop.Select(m => m.GetProperty("name").GetString() ?? "").Reverse().ToArray();
-            MasterAxes = ChartKit.LabelAxis(mastersTop.Select(m => m.GetProperty("name").GetString() ?? ""), rotate: true);
+            MasterAxes = ChartKit.LabelAxis(mastersTop.Select(m => m.GetProperty("name").GetString() ?? ""), reverse: true);
             MasterSeries =
             [
                 new RowSeries<double>
@@ -123,10 +123,10 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
 
             var columns = new[]
             {
-                new ReportColumn("Заказ №", "id", "N0", alignRight: true),
-                new ReportColumn("Клиент", "client", wrap: true),
+                new ReportColumn("Заказ №", "id", "N0", right: true),
+                new ReportColumn("Клиент", "client", star: true),
                 new ReportColumn("Срок сдачи", "deadline", "dd.MM.yyyy"),
-                new ReportColumn("Просрочка, дн.", "late", "N0", alignRight: true),
+                new ReportColumn("Просрочка, дн.", "late", "N0", right: true),
                 new ReportColumn("Статус", "status"),
                 new ReportColumn("Заданий", "tasks"),
                 new ReportColumn("Менеджер", "manager"),
