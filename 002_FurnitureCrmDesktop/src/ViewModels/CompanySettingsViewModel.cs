@@ -239,7 +239,7 @@ public class CompanySettingsViewModel : ViewModelBase
     {
         // The server address is shown for reference only. ServerUrl is not re-raised after this
         // dialog closes.
-        new ServerSetupWindow(AppEnvironment.ApiBaseUrl, allowCancel: true).ShowDialog();
+        new ServerSetupWindow(AppEnvironment.ApiBaseUrl, isChange: true).ShowDialog();
     }
 
     private void SetStatus(string text, bool isError)
