@@ -1,7 +1,4 @@
-using System;
-using System.Globalization;
 using System.Windows;
-using System.Windows.Data;
 using FurnitureCrm.Core.Services;
 using FurnitureCrm.Desktop.ViewModels;
 
@@ -29,25 +26,4 @@ public partial class FinanceEntryWindow : Window
             Close();
         };
     }
-}
-
-/// <summary>
-/// Payment type code → label. The codes are the fixed ones of
-/// FinanceEntryViewModel.PaymentTypeOptions; an unknown code is shown as it is.
-/// </summary>
-public sealed class PaymentTypeNameConverter : IValueConverter
-{
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value switch
-        {
-            "cash" => "Наличные",
-            "card" => "Карта",
-            "transfer" => "Перевод",
-            "prepayment" => "Предоплата",
-            "final" => "Окончательный расчёт",
-            _ => value ?? ""
-        };
-
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        Binding.DoNothing;
 }
