@@ -5,31 +5,13 @@ namespace FurnitureCrm.Core.Models;
 /// <summary>
 /// A workshop task of an order. Status: pending / in_progress / completed / blocked / issue.
 /// </summary>
-public class ProductionTask
+public class ProductionTask : ProductionTaskCreate
 {
     [JsonPropertyName("id")]
     public int Id { get; set; }
 
-    [JsonPropertyName("order_id")]
-    public int OrderId { get; set; }
-
-    [JsonPropertyName("department")]
-    public string Department { get; set; } = string.Empty;
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("description")]
-    public string? Description { get; set; }
-
-    [JsonPropertyName("assigned_to")]
-    public int? AssignedTo { get; set; }
-
     [JsonPropertyName("assigned_name")]
     public string? AssignedName { get; set; }
-
-    [JsonPropertyName("priority")]
-    public int Priority { get; set; }
 
     [JsonPropertyName("status")]
     public string Status { get; set; } = "pending";
