@@ -119,7 +119,7 @@ public class StockMovement
     public string MovementType { get; set; } = string.Empty;
 
     /// <summary>
-    /// Signed: an outgoing movement is negative.
+    /// Stored positive for every movement; the direction comes from movement_type.
     /// </summary>
     [JsonPropertyName("quantity")]
     public decimal Quantity { get; set; }

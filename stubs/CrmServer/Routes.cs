@@ -191,8 +191,8 @@ public static class ServerApp
         app.MapGet("/orders/{id:int}/tasks", (int id) => s.Tasks.Where(t => t.OrderId == s.OrderById(id).Id).OrderBy(t => t.Id).ToList()).Need("orders.view", "tasks.execute");
         app.MapGet("/orders/{id:int}/audit", (int id) => s.Audit.Where(a => a.EntityType == "order" && a.EntityId == id)
             .OrderByDescending(a => a.Id).Take(QI("limit") ?? 50).ToList()).Need("orders.view");
-        // Material lines of old orders: orders made here have needs instead, so there are none.
-        app.MapGet("/orders/{id:int}/materials", (int id) => { s.OrderById(id); return new List<OrderMaterial>(); }).Need("orders.view");
+        // Material lines of old orders, as sent with the order; orders made in the desktop have needs instead.
+        app.MapGet("/orders/{id:int}/materials", (int id) => s.OrderById(id).Materials ?? new List<OrderMaterial>()).Need("orders.view");
         app.MapGet("/orders/{id:int}/needs", (int id) => s.Needs.Where(n => n.OrderId == s.OrderById(id).Id).OrderBy(n => n.Id).ToList()).Need("stock.view");
 
         app.MapGet("/tasks", () => s.Tasks
@@ -258,9 +258,9 @@ public static class ServerApp
         {
             var e = Employee(id);
             Check(id, b.Username?.Trim(), b.Role);
+            s.SetActive(e, b.IsActive);
             e.Name = b.Name?.Trim() ?? e.Name; e.Department = b.Department ?? e.Department; e.Phone = b.Phone;
             e.Username = b.Username?.Trim() ?? e.Username; e.Role = b.Role ?? e.Role;
-            s.SetActive(e, b.IsActive);
             if (!string.IsNullOrEmpty(b.Password)) s.Passwords[id] = b.Password;
             s.Log("update", "employee", id, $"Сотрудник «{e.Name}» ({e.Username}, {e.Role})");
             return e;
@@ -399,7 +399,7 @@ public static class ServerApp
 
         // The newest installer in the folder the Crm:UpdatesFolder setting names; its version is read from the file name.
         (string File, Version Version)? Newest() => !Directory.Exists(s.Options.UpdatesFolder) ? null
-            : Directory.EnumerateFiles(Path.GetFullPath(s.Options.UpdatesFolder)).Where(f => Path.GetExtension(f).ToLowerInvariant() is ".exe" or ".msi")
+            : Directory.EnumerateFiles(Path.GetFullPath(s.Options.UpdatesFolder)).Where(f => Path.GetExtension(f).ToLowerInvariant() == ".exe")
                 .Select(f => (f, m: Regex.Match(Path.GetFileName(f), @"\d+(\.\d+){1,3}"))).Where(x => x.m.Success)
                 .Select(x => (x.f, Version.Parse(x.m.Value))).OrderByDescending(x => x.Item2).Cast<(string, Version)?>().FirstOrDefault();
         app.MapGet("/updates/latest", (HttpContext c) =>

@@ -231,6 +231,7 @@ public class Store
         o.Notes = d.Notes; o.ManagerId = d.ManagerId; o.ManagerName = EmployeeName(d.ManagerId);
         o.Status = string.IsNullOrEmpty(d.Status) ? "new" : d.Status;
         if (d.TotalAmount != null) o.TotalAmount = d.TotalAmount;
+        if (d.Materials != null) o.Materials = d.Materials;
         if (o.Status is "delivered" or "completed" && !wasDone) o.CompletedAt = Today;
         if (o.Status is not ("delivered" or "completed")) o.CompletedAt = null;
         var client = Clients.FirstOrDefault(c => c.Phone == o.ClientPhone);

@@ -1,5 +1,5 @@
 // Stand-in for the MaterialDesignThemes package (not served here): maps its XAML namespace
-// onto this assembly and lets WPF find the DialogHost template in Themes/Generic.xaml.
+// onto this assembly and lets WPF find the DialogHost and PackIcon templates in Themes/Generic.xaml.
 using System.Windows;
 using System.Windows.Markup;
 

@@ -70,6 +70,10 @@ public class DialogHost : ContentControl
         return host._pending.Task;
     }
 
+    /// <summary>True while the loaded host with this Identifier shows a dialog.</summary>
+    public static bool IsDialogOpen(object dialogIdentifier)
+        => LoadedHosts.Any(h => Equals(h.Identifier, dialogIdentifier) && h.IsOpen);
+
     private void Close(object? result)
     {
         var pending = _pending;

@@ -8,7 +8,7 @@ namespace FurnitureCrm.Core.Services;
 public class LocalBackupService
 {
     /// <summary>
-    /// A run that is not forced is skipped when the last check is more recent than this.
+    /// A run that is not forced is skipped when the folder already holds a copy newer than this.
     /// </summary>
     public static readonly TimeSpan MinimumGap = TimeSpan.FromHours(1);
 
@@ -43,20 +43,21 @@ public class LocalBackupService
     }
 
     /// <summary>
-    /// Never throws: a failure is recorded in the settings and returned. Without force, a run is
-    /// skipped when saving is off or the last check is recent.
+    /// Never throws: a failure is recorded in the settings. Without force, a run is skipped when
+    /// saving is off or the folder already holds a recent copy, so a newly chosen folder is filled
+    /// at once.
     /// </summary>
     public async Task<LocalBackupResult> RunAsync(bool force)
     {
         var backup = SettingsService.Load().Backup;
         var now = DateTime.UtcNow;
-        if (!force && (!backup.Enabled || now - backup.LastCheckUtc < MinimumGap))
+        var folder = ResolveFolder(backup);
+        if (!force && (!backup.Enabled || now - Inspect(folder).NewestUtc < MinimumGap))
             return new LocalBackupResult { Skipped = true };
 
-        var result = new LocalBackupResult();
+        string? error = null;
         try
         {
-            var folder = ResolveFolder(backup);
             var (content, serverName) = await _api.DownloadBackupAsync();
             var name = string.IsNullOrWhiteSpace(serverName)
                 ? $"backup-{now:yyyyMMdd-HHmmss}.bak"
@@ -65,37 +66,24 @@ public class LocalBackupService
             var path = Path.Combine(folder, name);
             // The same copy of the server is not written twice.
             if (!File.Exists(path))
-            {
                 await File.WriteAllBytesAsync(path, content);
-                result.Downloaded = true;
-            }
-            result.Success = true;
-            result.FilePath = path;
         }
         catch (Exception ex)
         {
-            result.Error = ex.Message;
+            error = ex.Message;
         }
 
         var settings = SettingsService.Load();
         settings.Backup.LastCheckUtc = now;
-        if (result.Success) settings.Backup.LastSuccessUtc = now;
-        settings.Backup.LastError = result.Error;
+        if (error == null) settings.Backup.LastSuccessUtc = now;
+        settings.Backup.LastError = error;
         SettingsService.Save(settings, true);
-        return result;
+        return new LocalBackupResult();
     }
 }
 
 public class LocalBackupResult
 {
-    /// <summary>Nothing was done: saving is off or not due yet.</summary>
+    /// <summary>Nothing was done: saving is off or a recent copy is already there.</summary>
     public bool Skipped { get; set; }
-
-    public bool Success { get; set; }
-
-    /// <summary>False when the folder already held this copy.</summary>
-    public bool Downloaded { get; set; }
-
-    public string? FilePath { get; set; }
-    public string? Error { get; set; }
 }

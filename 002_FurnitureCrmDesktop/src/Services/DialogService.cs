@@ -28,6 +28,8 @@ public static class DialogService
     public static async Task ShowErrorAsync(string identifier, string message,
         string title = "Ошибка")
     {
+        // A lapsed session has already shown its own message on the same host.
+        if (DialogHost.IsDialogOpen(identifier)) return;
         var content = new MessageDialogContent
         {
             DataContext = new MessageDialogModel

@@ -26,7 +26,7 @@ public partial class SettingsWindow : Window
         // The view model asks for closing through this event.
         _viewModel.CloseRequested += (_, _) => Close();
         // Detach runs however the window closes, from the view model or from the title bar.
-        // Non-admins get null Roles, so their Roles tab is empty.
+        // Non-admins get null Roles, so their Roles tab is hidden (ShowRolesTab).
         Closed += (_, _) => _viewModel.Detach();
     }
 }

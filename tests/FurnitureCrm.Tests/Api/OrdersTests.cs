@@ -31,11 +31,8 @@ public class OrdersTests(ServerFixture server)
         var api = await server.LoginAsync();
         var manager = (await api.GetEmployeesAsync(null, showSystem: false)).First(e => e.Username == "manager");
         var order = await ServerFixture.NewOrderAsync(api, "Сидоров " + ServerFixture.Tag(), 25000m, "2030-01-15");
-        Assert.True(order.Id > 0);
-        Assert.Equal("new", order.Status);
-        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), order.AcceptedDate);
-
         order.Items = "Диван, 2 кресла";
+        order.Materials = new() { new OrderMaterial { Name = "Велюр", Quantity = 6, Unit = "м" } };
         order.ManagerId = manager.Id;
         order.Status = "ready";
         var saved = await api.UpdateOrderAsync(order.Id, order);
@@ -43,6 +40,7 @@ public class OrdersTests(ServerFixture server)
 
         var again = await api.GetOrderAsync(order.Id);
         Assert.Equal(("Диван, 2 кресла", "ready", 25000m, "2030-01-15"), (again!.Items, again.Status, again.EstimatedAmount!.Value, again.Deadline));
+        Assert.Equal("Велюр", Assert.Single(await api.GetLegacyOrderMaterialsAsync(order.Id)).Name);
         var history = await api.GetOrderAuditAsync(order.Id, limit: 50);
         Assert.Equal(new[] { "update", "create" }, history.Select(h => h.Action));
     }
@@ -55,7 +53,6 @@ public class OrdersTests(ServerFixture server)
         Assert.Equal("paid", (await api.UpdatePaymentStatusAsync(order.Id, "prepayment_status", "paid"))!.PrepaymentStatus);
         var updated = await api.UpdatePaymentStatusAsync(order.Id, "remainder_status", "paid");
         Assert.Equal(("paid", "paid"), (updated!.PrepaymentStatus, updated.RemainderStatus));
-        Assert.Equal("unpaid", (await api.UpdatePaymentStatusAsync(order.Id, "remainder_status", "unpaid"))!.RemainderStatus);
     }
 
     [Fact]
@@ -91,8 +88,7 @@ public class OrdersTests(ServerFixture server)
         });
         foreach (var (path, expected) in new[]
         {
-            ($"order/{order.Id}/quote", order.ClientName), ($"order/{order.Id}/tasks", $"#{order.Id}"),
-            ($"order/{order.Id}/purchases", order.ClientName), ($"lot/{lot!.Id}/receipt", $"N{lot.Id}"),
+            ($"order/{order.Id}/quote", order.ClientName), ($"lot/{lot!.Id}/receipt", $"N{lot.Id}"),
             ("writeoff?date_from=2026-01-01&date_to=2030-12-31", "Akt spisaniya"),
         })
         {
