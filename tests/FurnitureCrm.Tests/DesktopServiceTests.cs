@@ -3,6 +3,7 @@ using FurnitureCrm.Core.Models;
 using FurnitureCrm.Core.Services;
 using FurnitureCrm.Desktop.Services;
 using FurnitureCrm.Desktop.ViewModels;
+using FurnitureCrm.Tests.Api;
 using Xunit;
 
 namespace FurnitureCrm.Tests;
@@ -126,9 +127,26 @@ public class InputParsingTests
     }
 }
 
-public class AccessControlTests
+/// <summary>In the server's collection: the rights are one instance for the whole process.</summary>
+[Collection("server")]
+public class AccessControlTests(ServerFixture server)
 {
     private readonly AccessControl _access = AccessControl.Instance;
+
+    [Fact]
+    public async Task LoginLoadsTheRightsOfTheUsersRole()
+    {
+        var admin = await server.LoginAsync();
+        var tag = ServerFixture.Tag();
+        var role = await admin.CreateRoleAsync("Кладовщик " + tag, null, false, new[] { "stock.view" });
+        await admin.CreateEmployeeAsync(new EmployeeCreate { Name = "Кладовщик", Department = "management", Username = "keeper" + tag, Password = "pw", Role = role!.Code });
+        var api = new ApiService(server.Url);
+        var auth = await api.LoginAsync("keeper" + tag, "pw");
+
+        await _access.LoadAsync(api, auth!.Role);
+        Assert.True(_access.Can("stock.view"));
+        Assert.False(_access.Can("orders.view"));
+    }
 
     [Fact]
     public void CanChecksKeysAndLetsAdminThrough()
@@ -168,8 +186,8 @@ public class AccessControlTests
     [Fact]
     public async Task FailedLoadFallsBackToLegacyPresets()
     {
-        // Nothing listens on port 1, so the permissions request fails at once.
-        var api = new ApiService("http://127.0.0.1:1");
+        // Without a login the server refuses the permissions request.
+        var api = new ApiService(server.Url);
 
         await _access.LoadAsync(api, "manager");
         Assert.True(_access.Can("orders.view"));

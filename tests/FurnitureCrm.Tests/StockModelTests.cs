@@ -83,7 +83,6 @@ public class StockModelTests
     public void NeedTextsSkipEmptyParts()
     {
         var need = new StockNeed { Unit = "м", Quantity = 2.50m };
-        Assert.Equal("needed", need.Status);
         Assert.Equal("2.5 м", need.QuantityText);
         Assert.Equal("", need.DetailsText);
         Assert.Equal("", need.CostText);

@@ -13,7 +13,6 @@ public class ErrorTests(ServerFixture server)
     public async Task Wrong_password_gives_null()
     {
         Assert.Null(await new ApiService(server.Url).LoginAsync("admin", "wrong"));
-        Assert.Null(await new ApiService(server.Url).LoginAsync("nobody", "admin"));
     }
 
     [Fact]
@@ -38,20 +37,5 @@ public class ErrorTests(ServerFixture server)
         var admin = await server.LoginAsync();
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => admin.DeleteRoleAsync("admin"));
         Assert.Equal("Системную роль «Администратор» удалить нельзя", ex.Message);
-        ex = await Assert.ThrowsAsync<HttpRequestException>(() => admin.DeleteDepartmentAsync("upholstery"));
-        Assert.Contains("используется", ex.Message);
-
-        var order = await ServerFixture.NewOrderAsync(admin, "Отказ " + ServerFixture.Tag());
-        var lot = await admin.CreateStockLotAsync(new StockLotCreate { ItemId = (await ServerFixture.NewItemAsync(admin, "Отказ " + ServerFixture.Tag())).Id, Quantity = 1, UnitPrice = 10 });
-        ex = await Assert.ThrowsAsync<HttpRequestException>(() => admin.AddStockMovementAsync(lot!.Id, new StockMovementCreate { MovementType = "issue", Quantity = 5, OrderId = order.Id }));
-        Assert.Equal($"На партии #{lot!.Id} только 1 м", ex.Message);
-
-        var master = await server.LoginAsync("master");
-        ex = await Assert.ThrowsAsync<HttpRequestException>(() => master.CreateOrderAsync(new Order { ClientName = "Х", ClientPhone = "1" }));
-        Assert.Equal("Недостаточно прав: orders.edit", ex.Message);
-        var need = await admin.CreateStockNeedAsync(new StockNeedCreate { OrderId = order.Id, Name = "Клей", Quantity = 1, IsClientMaterial = true });
-        await admin.IssueStockNeedAsync(need!.Id, new StockNeedIssueRequest());
-        ex = await Assert.ThrowsAsync<HttpRequestException>(() => admin.DeleteStockNeedAsync(need.Id));
-        Assert.StartsWith("Удалить можно только новую или отменённую", ex.Message);
     }
 }

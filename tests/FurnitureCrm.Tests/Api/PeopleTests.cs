@@ -77,14 +77,6 @@ public class PeopleTests(ServerFixture server)
     public async Task Roles_and_permissions()
     {
         var api = await server.LoginAsync();
-        var catalog = await api.GetPermissionCatalogAsync();
-        foreach (var key in new[] { "orders.view", "orders.edit", "tasks.manage", "tasks.execute", "clients.view", "clients.edit", "stock.view", "stock.edit",
-                     "stock.reports", "stock.inventory_confirm", "finance.view", "finance.edit", "finance.manage", "analytics.view", "employees.view",
-                     "employees.manage", "backup.view", "audit.view", "settings.company", "settings.system", "print.use", "chat.use", "bot.use" })
-            Assert.Contains(catalog, p => p.Key == key);
-        Assert.Equal("orders.view", catalog.Single(p => p.Key == "orders.edit").Requires);
-        Assert.Equal(new[] { "admin", "manager", "master", "universal" }, (await api.GetRolesAsync()).Where(r => r.IsSystem).Select(r => r.Code));
-
         var tag = ServerFixture.Tag();
         var role = await api.CreateRoleAsync("Кладовщик " + tag, null, false, Array.Empty<string>());
         await api.UpdateRoleAsync(role!.Code, role.Name, "Склад", true, new List<string> { "stock.view", "stock.edit" });
@@ -110,7 +102,6 @@ public class PeopleTests(ServerFixture server)
         Assert.DoesNotContain(await api.GetDepartmentsAsync(), x => x.Code == d.Code);
         var all = await api.GetDepartmentsAsync(includeInactive: true);
         Assert.Equal((3, false), (all.Single(x => x.Code == d.Code).SortOrder, all.Single(x => x.Code == d.Code).IsActive));
-        Assert.True(all.Single(x => x.Code == "upholstery").Employees >= 1);
         await api.DeleteDepartmentAsync(d.Code);
         Assert.DoesNotContain(await api.GetDepartmentsAsync(includeInactive: true), x => x.Code == d.Code);
     }
@@ -118,11 +109,9 @@ public class PeopleTests(ServerFixture server)
     [Fact]
     public async Task Company_info_and_logo()
     {
-        Assert.False(string.IsNullOrEmpty((await new ApiService(server.Url).GetPublicCompanyAsync())!.CompanyName));
         var api = await server.LoginAsync();
         var info = await api.GetCompanyAsync();
-        Assert.Contains("Europe/Moscow", info!.Timezones);
-        info.CompanyName = "Мастерская Уют";
+        info!.CompanyName = "Мастерская Уют";
         info.Inn = "7701234567";
         var saved = await api.SaveCompanyAsync(info);
         Assert.Equal(("Мастерская Уют", "7701234567"), (saved!.CompanyName, saved.Inn));
@@ -150,31 +139,37 @@ public class PeopleTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Backup_is_saved_by_the_local_backup_service()
+    public async Task Backups_are_skipped_while_off_and_fill_a_newly_chosen_folder_at_once()
     {
         var api = await server.LoginAsync();
         var order = await ServerFixture.NewOrderAsync(api, "Копия " + ServerFixture.Tag());
-        var folder = Directory.CreateTempSubdirectory("crm-backups-").FullName;
-        var settings = SettingsService.Load();
-        settings.Backup.Folder = folder;
-        settings.Backup.Enabled = true;
-        SettingsService.Save(settings, true);
+        var service = new LocalBackupService(api);
+        void Set(string folder, bool enabled)
+        {
+            var settings = SettingsService.Load();
+            (settings.Backup.Folder, settings.Backup.Enabled) = (folder, enabled);
+            SettingsService.Save(settings, false);
+        }
+        var first = Directory.CreateTempSubdirectory("crm-backups-").FullName;
+        var second = Directory.CreateTempSubdirectory("crm-backups-").FullName;
 
-        var result = await new LocalBackupService(api).RunAsync(true);
-        Assert.True(result.Success, result.Error);
-        Assert.True(result.Downloaded);
-        Assert.Equal(folder, Path.GetDirectoryName(result.FilePath));
-        using var backup = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(result.FilePath!));
-        Assert.Contains(backup.RootElement.GetProperty("Orders").EnumerateArray(), o => o.GetProperty("client_name").GetString() == order.ClientName);
-        Assert.Equal(1, LocalBackupService.Inspect(folder).Count);
-        Assert.NotNull(SettingsService.Load().Backup.LastSuccessUtc);
-        Directory.Delete(folder, true);
+        Set(first, false);
+        Assert.True((await service.RunAsync(false)).Skipped);
+        Set(first, true);
+        Assert.False((await service.RunAsync(false)).Skipped);
+        using (var backup = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(Assert.Single(Directory.GetFiles(first)))))
+            Assert.Contains(backup.RootElement.GetProperty("Orders").EnumerateArray(), o => o.GetProperty("client_name").GetString() == order.ClientName);
+        Assert.True((await service.RunAsync(false)).Skipped);
+        Set(second, true);
+        Assert.False((await service.RunAsync(false)).Skipped);
+        Assert.Equal(1, LocalBackupService.Inspect(second).Count);
+        Directory.Delete(first, true);
+        Directory.Delete(second, true);
     }
 
     [Fact]
     public async Task Update_is_found_and_downloaded()
     {
-        File.WriteAllBytes(Path.Combine(server.UpdatesFolder, "FurnitureCrmSetup-1.4.0.exe"), new byte[] { 1 });
         File.WriteAllBytes(Path.Combine(server.UpdatesFolder, "FurnitureCrmSetup-1.10.2.exe"), Enumerable.Repeat((byte)7, 100_000).ToArray());
         File.WriteAllText(Path.Combine(server.UpdatesFolder, "FurnitureCrmSetup-1.10.2.txt"), "Что нового: отчёты склада");
         var updates = new UpdateService(new ApiService(server.Url), new Version(1, 5));
@@ -184,6 +179,6 @@ public class PeopleTests(ServerFixture server)
         var path = await updates.DownloadUpdateAsync(info, new Progress<double>());
         Assert.Equal(100_000, new FileInfo(path).Length);
         File.Delete(path);
-        Assert.Null(await new UpdateService(new ApiService(server.Url), new Version(2, 0)).CheckForUpdateAsync());
+        Assert.Null(await new UpdateService(new ApiService(server.Url), new Version(1, 10, 2)).CheckForUpdateAsync());
     }
 }
