@@ -59,7 +59,7 @@ public class DialogHost : ContentControl
     /// </summary>
     public static Task<object?> Show(object content, object dialogIdentifier)
     {
-        var host = LoadedHosts.LastOrDefault(h => Equals(h.Identifier, dialogIdentifier))
+        var host = HostOf(dialogIdentifier)
             ?? throw new InvalidOperationException($"No loaded DialogHost has the Identifier '{dialogIdentifier}'.");
         if (host.IsOpen)
             throw new InvalidOperationException("DialogHost is already open.");
@@ -70,9 +70,12 @@ public class DialogHost : ContentControl
         return host._pending.Task;
     }
 
-    /// <summary>True while the loaded host with this Identifier shows a dialog.</summary>
-    public static bool IsDialogOpen(object dialogIdentifier)
-        => LoadedHosts.Any(h => Equals(h.Identifier, dialogIdentifier) && h.IsOpen);
+    /// <summary>True while the host that Show would use shows a dialog.</summary>
+    public static bool IsDialogOpen(object dialogIdentifier) => HostOf(dialogIdentifier)?.IsOpen == true;
+
+    /// <summary>The loaded host with this Identifier, the latest loaded when there are several.</summary>
+    private static DialogHost? HostOf(object dialogIdentifier)
+        => LoadedHosts.LastOrDefault(h => Equals(h.Identifier, dialogIdentifier));
 
     private void Close(object? result)
     {
