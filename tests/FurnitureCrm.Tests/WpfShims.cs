@@ -1,5 +1,9 @@
 // Stand-ins for the few WPF members that the desktop's linked view models touch, so that the tests
-// run them on Linux: the command requery, the save dialog of a report export and MetricCard's brushes.
+// run them on Linux: the command requery, the save dialog of a report export, MetricCard's brushes,
+// and the message dialogs and edit windows of the list screens, which the tests never open.
+
+using FurnitureCrm.Core.Models;
+using FurnitureCrm.Core.Services;
 
 namespace System.Windows.Input
 {
@@ -42,4 +46,46 @@ namespace System.Windows.Media
     {
         public object ConvertFromString(string value) => new SolidColorBrush();
     }
+}
+
+namespace System.Windows
+{
+    public class Window
+    {
+        public Window? Owner { get; set; }
+
+        public bool? ShowDialog() => false;
+    }
+
+    public class Application
+    {
+        public static Application Current { get; } = new();
+
+        public List<Window> Windows { get; } = new();
+    }
+}
+
+namespace FurnitureCrm.Desktop.Services
+{
+    /// <summary>The dialogs answer at once: an error is passed over, a question is answered no.</summary>
+    public static class DialogService
+    {
+        public static Task ShowErrorAsync(string identifier, string message, string title = "Ошибка") => Task.CompletedTask;
+
+        public static Task<bool> ShowConfirmAsync(string identifier, string message, string title = "Подтверждение") =>
+            Task.FromResult(false);
+    }
+}
+
+#pragma warning disable CS9113 // the windows take the arguments of the desktop's own and use none
+namespace FurnitureCrm.Desktop.Views
+{
+    public class ClientEditWindow(ApiService apiService, Client? existingClient, string currentUserRole) : System.Windows.Window;
+
+    public class FinanceEntryWindow(ApiService apiService, ViewModels.FinanceEntryMode mode) : System.Windows.Window;
+
+    public class OrderEditWindow(ApiService apiService, Order? existingOrder, string currentUserRole) : System.Windows.Window;
+
+    public class StockItemEditWindow(ApiService apiService, StockItem? existingItem, IEnumerable<StockCategory> categories)
+        : System.Windows.Window;
 }

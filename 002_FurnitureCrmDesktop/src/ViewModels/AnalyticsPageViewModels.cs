@@ -185,6 +185,8 @@ public class StaffAnalyticsViewModel : ViewModelBase
                     new KeyValuePair<string, string>("date_from", from!),
                     new KeyValuePair<string, string>("date_to", to!)
                 });
+            // The reply for a period that is no longer chosen is dropped.
+            if (from != _from || to != _to) return;
             var masters = json.GetProperty("masters").EnumerateArray().ToList();
             var managers = json.GetProperty("managers").EnumerateArray().ToList();
             // Only the chart is limited to the first ten masters; the table below still lists

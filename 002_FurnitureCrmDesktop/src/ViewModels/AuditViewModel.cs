@@ -66,6 +66,9 @@ public class AuditViewModel : ViewModelBase
 
     public ICommand RefreshCommand { get; }
 
+    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+    private int _lastLoad;
+
     private async Task LoadEmployeesAsync()
     {
         try
@@ -76,15 +79,20 @@ public class AuditViewModel : ViewModelBase
             Employees.Clear();
             foreach (var e in employees) Employees.Add(e);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            await Services.DialogService.ShowErrorAsync("MainDialog",
+                $"Ошибка загрузки сотрудников:\n{ex.Message}", "Ошибка");
+        }
     }
 
     /// <summary>
-    /// Each filter change starts a new load without cancelling the one already running. Whichever
-    /// finishes last fills Entries.
+    /// Each filter change starts a new load without cancelling the one already running. Only the
+    /// latest load fills Entries and clears IsLoading.
     /// </summary>
     private async Task LoadAsync()
     {
+        var load = ++_lastLoad;
         try
         {
             IsLoading = true;
@@ -96,6 +104,7 @@ public class AuditViewModel : ViewModelBase
                 fromDate: FromDate,
                 toDate: ToDate,
                 employeeId: SelectedEmployee?.Id);
+            if (load != _lastLoad) return;
             Entries.Clear();
             foreach (var e in entries)
                 Entries.Add(e);
@@ -111,7 +120,7 @@ public class AuditViewModel : ViewModelBase
         }
         finally
         {
-            IsLoading = false;
+            if (load == _lastLoad) IsLoading = false;
         }
     }
 }

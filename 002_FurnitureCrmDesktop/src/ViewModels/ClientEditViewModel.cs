@@ -115,7 +115,10 @@ public class ClientEditViewModel : ViewModelBase
             foreach (var order in orders)
                 Orders.Add(order);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            ErrorMessage = "Не удалось загрузить заказы клиента: " + ex.Message;
+        }
     }
 
     private async Task SaveAsync()

@@ -22,6 +22,8 @@ public class ClientsViewModel : ViewModelBase
     private string _searchText = "";
     private bool _isLoading;
     private string _statusText = "";
+    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+    private int _lastLoad;
 
     public ClientsViewModel(ApiService apiService, string currentUserRole)
     {
@@ -45,7 +47,7 @@ public class ClientsViewModel : ViewModelBase
     {
         get => _searchText;
         // Every keystroke in the search box starts a new load with no delay or cancellation.
-        // Results from an older request can replace newer ones.
+        // Only the latest load fills the list.
         set { if (SetProperty(ref _searchText, value)) _ = LoadAsync(); }
     }
 
@@ -67,6 +69,7 @@ public class ClientsViewModel : ViewModelBase
 
     private async Task LoadAsync()
     {
+        var load = ++_lastLoad;
         try
         {
             IsLoading = true;
@@ -76,6 +79,7 @@ public class ClientsViewModel : ViewModelBase
             var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText;
 
             var clients = await _apiService.GetClientsAsync(search);
+            if (load != _lastLoad) return;
             Clients.Clear();
             foreach (var client in clients)
                 Clients.Add(client);
@@ -90,7 +94,7 @@ public class ClientsViewModel : ViewModelBase
         }
         finally
         {
-            IsLoading = false;
+            if (load == _lastLoad) IsLoading = false;
         }
     }
 

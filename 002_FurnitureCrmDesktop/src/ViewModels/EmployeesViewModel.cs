@@ -42,7 +42,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             {
                 // Reloads only when the value actually changed, since SetProperty returns false
                 // for the same value; the returned task is not awaited, so rapid changes can start
-                // overlapping loads.
+                // overlapping loads, of which only the latest fills the list.
                 if (SetProperty(ref _departmentFilter, value))
                     LoadAsync();
             }
@@ -89,8 +89,12 @@ namespace FurnitureCrm.Desktop.ViewModels
             LoadAsync();
         }
 
+        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+        private int _lastLoad;
+
         private async Task LoadAsync()
         {
+            var load = ++_lastLoad;
             try
             {
                 IsLoading = true;
@@ -99,6 +103,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 // Используем GetEmployeesAsync(department, includeInactive)
                 string? dept = DepartmentFilter == "all" ? null : DepartmentFilter;
                 var employees = await _apiService.GetEmployeesAsync(dept, IncludeInactive);
+                if (load != _lastLoad) return;
 
                 // The existing collection is cleared and refilled instead of being replaced, so
                 // bindings keep pointing at the same instance.
@@ -119,7 +124,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (load == _lastLoad) IsLoading = false;
             }
         }
 

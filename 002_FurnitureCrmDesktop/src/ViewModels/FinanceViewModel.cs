@@ -28,7 +28,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             set
             {
                 // Each change starts a reload without awaiting it, so changing both dates starts
-                // two loads that can finish in either order.
+                // two loads that can finish in either order; only the latest one fills the screen.
                 if (SetProperty(ref _fromDate, value))
                     _ = LoadAllAsync();
             }
@@ -45,6 +45,8 @@ namespace FurnitureCrm.Desktop.ViewModels
         }
 
         // ========== Loading ==========
+        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+        private int _lastLoad;
         private bool _isLoading;
         public bool IsLoading
         {
@@ -132,11 +134,13 @@ namespace FurnitureCrm.Desktop.ViewModels
         // ========== Загрузка ==========
         private async Task LoadAllAsync()
         {
+            var load = ++_lastLoad;
             try
             {
                 IsLoading = true;
                 // Load summary
                 var summary = await _apiService.GetFinanceSummaryAsync(FromDate, ToDate);
+                if (load != _lastLoad) return;
                 // A null summary keeps the previous totals on screen, while the lists below are
                 // still refreshed.
                 if (summary != null)
@@ -151,18 +155,21 @@ namespace FurnitureCrm.Desktop.ViewModels
 
                 // Load Income list
                 var incomes = await _apiService.GetIncomeAsync(FromDate, ToDate);
+                if (load != _lastLoad) return;
                 IncomeList.Clear();
                 foreach (var i in incomes)
                     IncomeList.Add(i);
 
                 // Load Expense list
                 var expenses = await _apiService.GetExpensesAsync(FromDate, ToDate);
+                if (load != _lastLoad) return;
                 ExpenseList.Clear();
                 foreach (var e in expenses)
                     ExpenseList.Add(e);
 
                 // Load Salary list
                 var salaries = await _apiService.GetSalariesAsync(FromDate, ToDate);
+                if (load != _lastLoad) return;
                 SalaryList.Clear();
                 foreach (var s in salaries)
                     SalaryList.Add(s);
@@ -175,7 +182,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (load == _lastLoad) IsLoading = false;
             }
         }
         // ========== Добавление записи ==========

@@ -40,12 +40,15 @@ public class MarginsAnalyticsViewModel : ViewModelBase
     {
         _from = from;
         _to = to;
+        var onlyCompleted = _onlyCompleted;
         var d = await _api.GetInsightAsync("margins", new[]
         {
             new KeyValuePair<string, string?>("date_from", from),
             new KeyValuePair<string, string?>("date_to", to),
-            new KeyValuePair<string, string?>("only_completed", _onlyCompleted ? "true" : null),
+            new KeyValuePair<string, string?>("only_completed", onlyCompleted ? "true" : null),
         });
+        // The reply for a period or filter that is no longer chosen is dropped.
+        if (from != _from || to != _to || onlyCompleted != _onlyCompleted) return;
 
         var statusNames = new Dictionary<string, string>
         {

@@ -164,7 +164,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 {
                     // If the order's ManagerId is not in the loaded list (for example, a system
                     // account excluded by showSystem: false), the selection becomes null. Saving
-                    // then would send ManagerId as null.
+                    // then keeps the order's ManagerId.
                     SelectedManager = Employees.Count > 0 ? Employees.FirstOrDefault(e => e.Id == _originalOrder.ManagerId) : null;
                 }
             }
@@ -509,7 +509,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 AcceptedDate = AcceptedDate?.ToString("yyyy-MM-dd"),
                 Deadline = Deadline?.ToString("yyyy-MM-dd"),
                 Notes = Notes,
-                ManagerId = SelectedManager?.Id,
+                ManagerId = SelectedManager?.Id ?? _originalOrder?.ManagerId,
                 Status = Status
             };
 

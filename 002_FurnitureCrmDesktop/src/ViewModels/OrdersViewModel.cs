@@ -22,6 +22,8 @@ namespace FurnitureCrm.Desktop.ViewModels
         private string _selectedStatusFilter = "all";
         private Order? _selectedOrder;
         private bool _disposed;
+        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+        private int _lastLoad;
 
         public string[] StatusFilters { get; } = {
             "all", "new", "in_progress", "ready", "delivered", "completed"
@@ -69,7 +71,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 if (SetProperty(ref _searchText, value))
                 {
                     // Every keystroke starts a new load with no debounce, so overlapping requests
-                    // can finish out of order and the last to finish fills the list.
+                    // can finish out of order; only the latest load fills the list.
                     _ = LoadOrdersAsync(); // Автоматический поиск при вводе
                 }
             }
@@ -119,6 +121,7 @@ namespace FurnitureCrm.Desktop.ViewModels
 
         public async Task LoadOrdersAsync()
         {
+            var load = ++_lastLoad;
             try
             {
                 IsLoading = true;
@@ -132,6 +135,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText;
 
                 var orders = await _apiService.GetOrdersAsync(status, search);
+                if (load != _lastLoad) return;
 
                 // The same collection instance is refilled rather than replaced, so bindings to
                 // Orders stay attached.
@@ -144,15 +148,18 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                // An error leaves the previous orders in place; the finally block still resets
-                // IsLoading and the status text.
+                // An error leaves the previous orders in place; the latest load's finally block
+                // still resets IsLoading and the status text.
                 await DialogService.ShowErrorAsync("MainDialog",
                     $"Ошибка загрузки заказов:\n{ex.Message}", "Ошибка");
             }
             finally
             {
-                IsLoading = false;
-                OnPropertyChanged(nameof(StatusText));
+                if (load == _lastLoad)
+                {
+                    IsLoading = false;
+                    OnPropertyChanged(nameof(StatusText));
+                }
             }
         }
 

@@ -45,8 +45,12 @@ public class OverviewAnalyticsViewModel : ViewModelBase
 
     private static string Rub(double v) => v.ToString("N0", CultureInfo.CurrentCulture).Replace('\u00A0', ' ') + " ₽";
 
+    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+    private int _lastLoad;
+
     public async Task LoadAsync(string from, string to, string periodName)
     {
+        var load = ++_lastLoad;
         Status = "⏳ Загрузка...";
         try
         {
@@ -58,6 +62,7 @@ public class OverviewAnalyticsViewModel : ViewModelBase
                 new KeyValuePair<string, string>("prev_from", prev?.Item1),
                 new KeyValuePair<string, string>("prev_to", prev?.Item2)
             });
+            if (load != _lastLoad) return;
 
             var cur = data.GetProperty("current");
             var changes = data.GetProperty("changes");

@@ -57,9 +57,12 @@ namespace FurnitureCrm.Desktop.ViewModels
         {
             // First throws if _scope is not one of the labels, so ScopeName must only ever be set
             // from ScopeNames.
-            string code = Scopes.First(s => s.Name == _scope).Code;
+            string scope = _scope;
+            string code = Scopes.First(s => s.Name == scope).Code;
             JsonElement data = await Api.GetStockReportAsync(
                 "purchases", new[] { new KeyValuePair<string, string>("scope", code) });
+            // The reply for a scope that is no longer chosen is dropped.
+            if (scope != _scope) return;
 
             JsonElement rows = data.GetProperty("rows");
             SetRows(rows.EnumerateArray().Select(r =>

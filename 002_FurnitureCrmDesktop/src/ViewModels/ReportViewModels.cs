@@ -216,8 +216,11 @@ namespace FurnitureCrm.Desktop.ViewModels
                 foreach (var c in await Api.GetStockCategoriesAsync(false))
                     Categories.Add(c);
 
+            var category = Category;
             var report = await Api.GetStockReportAsync("free-stock",
-                new[] { new KeyValuePair<string, string?>("category_id", Category.Id == 0 ? null : Category.Id.ToString()) });
+                new[] { new KeyValuePair<string, string?>("category_id", category.Id == 0 ? null : category.Id.ToString()) });
+            // The reply for a category that is no longer chosen is dropped.
+            if (category != Category) return;
 
             SetRows(report.GetProperty("rows").EnumerateArray().Select(r => new Dictionary<string, object?>
             {
@@ -315,9 +318,14 @@ namespace FurnitureCrm.Desktop.ViewModels
 
         protected override async Task FetchAsync()
         {
-            var (from, to) = PeriodPresets.Range(_period);
+            var period = _period;
+            // Dropped first, so a failed load leaves no older reply for a grouping switch.
+            _last = null;
+            var (from, to) = PeriodPresets.Range(period);
             var report = await Api.GetStockReportAsync("consumption",
                 new[] { new KeyValuePair<string, string?>("date_from", from), new KeyValuePair<string, string?>("date_to", to) });
+            // The reply for a period that is no longer chosen is dropped.
+            if (period != _period) return;
             // Saved before Fill, so a later grouping switch uses this same reply.
             _last = report;
             Fill(report);

@@ -243,7 +243,8 @@ public class StockInventoryViewModel : ViewModelBase
         try
         {
             var updated = await _apiService.SetInventoryLineCountAsync(Selected.Id, row.LineId, counted);
-            if (updated is not null)
+            // Dropped if the user picked another act meanwhile, as in LoadDetailAsync.
+            if (updated is not null && Selected?.Id == updated.Id)
             {
                 ApplyDetail(updated);
                 StatusText = "";

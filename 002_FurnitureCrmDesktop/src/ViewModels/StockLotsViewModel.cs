@@ -71,8 +71,8 @@ public class StockLotsViewModel : ViewModelBase
     public string SearchText
     {
         get => _searchText;
-        // Every keystroke starts a new load; overlapping requests can finish out of order and the
-        // last one to finish fills the list.
+        // Every keystroke starts a new load; overlapping requests can finish out of order, and
+        // only the latest load fills the list.
         set { if (SetProperty(ref _searchText, value)) _ = LoadAsync(); }
     }
 
@@ -98,13 +98,18 @@ public class StockLotsViewModel : ViewModelBase
     public ICommand ReceiveCommand { get; }
     public ICommand OpenLotCommand { get; }
 
+    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+    private int _lastLoad;
+
     public async Task LoadAsync()
     {
+        var load = ++_lastLoad;
         try
         {
             IsLoading = true;
             StatusText = "⏳ Загрузка партий...";
             var items = await _apiService.GetStockLotsAsync(SelectedScope.Code, SearchText, ShowEmpty, null, null);
+            if (load != _lastLoad) return;
             // The same collection is refilled rather than replaced, so bindings to Lots stay
             // attached.
             Lots.Clear();
@@ -119,7 +124,7 @@ public class StockLotsViewModel : ViewModelBase
         }
         finally
         {
-            IsLoading = false;
+            if (load == _lastLoad) IsLoading = false;
         }
     }
 

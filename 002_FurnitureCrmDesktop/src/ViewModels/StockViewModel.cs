@@ -23,6 +23,8 @@ namespace FurnitureCrm.Desktop.ViewModels
         private bool _showInactive;
         private bool _isLoading;
         private bool _initialized;
+        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+        private int _lastLoad;
 
         private System.Collections.ObjectModel.ObservableCollection<StockItem> _items = new();
         private StockCategory _selectedCategory = AllCategories;
@@ -121,6 +123,7 @@ namespace FurnitureCrm.Desktop.ViewModels
 
         private async Task LoadItemsAsync()
         {
+            var load = ++_lastLoad;
             try
             {
                 IsLoading = true;
@@ -128,8 +131,9 @@ namespace FurnitureCrm.Desktop.ViewModels
                 // Id 0 is sent as null, meaning no category filter.
                 int? categoryId = SelectedCategory.Id == 0 ? null : SelectedCategory.Id;
                 var data = await _apiService.GetStockItemsAsync(SearchText, categoryId, ShowInactive);
+                if (load != _lastLoad) return;
                 // The same collection is refilled rather than replaced, so the view's binding
-                // keeps working. Loads that overlap can each clear and add, mixing their results.
+                // keeps working. Of loads that overlap, only the latest fills it.
                 Items.Clear();
                 foreach (var item in data) Items.Add(item);
                 StatusText = $"✅ Позиций: {Items.Count}";
@@ -141,7 +145,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (load == _lastLoad) IsLoading = false;
             }
         }
 

@@ -82,8 +82,12 @@ namespace FurnitureCrm.Desktop.ViewModels
         public ICommand StartCommand { get; }
         public ICommand CompleteCommand { get; }
 
+        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+        private int _lastLoad;
+
         private async Task LoadAsync()
         {
+            var load = ++_lastLoad;
             try
             {
                 IsLoading = true;
@@ -94,9 +98,10 @@ namespace FurnitureCrm.Desktop.ViewModels
                 string? status = StatusFilter == "all" ? null : StatusFilter;
 
                 var data = await _apiService.GetTasksAsync(dept, status);
+                if (load != _lastLoad) return;
 
                 // Refilled in place so bindings to Tasks stay valid. Each filter change starts a
-                // new load without cancelling the previous one.
+                // new load without cancelling the previous one; only the latest fills the list.
                 Tasks.Clear();
                 foreach (var t in data)
                     Tasks.Add(t);
@@ -110,7 +115,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (load == _lastLoad) IsLoading = false;
             }
         }
 

@@ -25,7 +25,6 @@ namespace FurnitureCrm.Desktop.Views
         public UpdateWindow(UpdateService updateService, UpdateInfo updateInfo)
         {
             InitializeComponent();
-            DataContext = this;
             _updateService = updateService;
             _updateInfo = updateInfo;
 
@@ -35,6 +34,8 @@ namespace FurnitureCrm.Desktop.Views
 
             SkipCommand = new RelayCommand(async _ => await Skip());
             UpdateNowCommand = new RelayCommand(async _ => await StartDownloadAsync());
+            // Set last: UpdateMessage, Changelog and the commands raise no change.
+            DataContext = this;
         }
 
         public string UpdateMessage { get; set; }

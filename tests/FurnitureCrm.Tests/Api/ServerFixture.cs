@@ -1,8 +1,11 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using CrmServer;
 using FurnitureCrm.Core.Models;
 using FurnitureCrm.Core.Services;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace FurnitureCrm.Tests.Api;
@@ -17,15 +20,48 @@ public sealed class ServerFixture : IAsyncLifetime
     public string Url { get; private set; } = "";
     public string UpdatesFolder { get; } = Directory.CreateTempSubdirectory("crm-updates-").FullName;
 
+    /// <summary>
+    /// A second address that passes each request on to the server and its answer back, holding the answers
+    /// that Hold names until the test lets them go: a late answer, as a slow network gives one.
+    /// </summary>
+    public string SlowUrl { get; private set; } = "";
+    private WebApplication _slow = null!;
+    private readonly ConcurrentDictionary<string, TaskCompletionSource> _held = new();
+
     public async Task InitializeAsync()
     {
         App = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0", "--Crm:UpdatesFolder=" + UpdatesFolder });
         await App.StartAsync();
         Url = App.Urls.First();
+
+        var upstream = new HttpClient();
+        _slow = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        _slow.Run(async c =>
+        {
+            var target = c.Request.Path + c.Request.QueryString;
+            var request = new HttpRequestMessage(new HttpMethod(c.Request.Method), Url + target);
+            if (c.Request.ContentType != null)
+                request.Content = new StreamContent(c.Request.Body) { Headers = { ContentType = MediaTypeHeaderValue.Parse(c.Request.ContentType) } };
+            if (c.Request.Headers.Authorization.Count > 0)
+                request.Headers.TryAddWithoutValidation("Authorization", c.Request.Headers.Authorization.ToString());
+            using var answer = await upstream.SendAsync(request);
+            var body = await answer.Content.ReadAsByteArrayAsync();
+            foreach (var (mark, release) in _held)
+                if (target.Contains(mark)) await release.Task;
+            c.Response.StatusCode = (int)answer.StatusCode;
+            c.Response.ContentType = answer.Content.Headers.ContentType?.ToString();
+            await c.Response.Body.WriteAsync(body);
+        });
+        await _slow.StartAsync();
+        SlowUrl = _slow.Urls.First();
     }
+
+    /// <summary>Holds SlowUrl's answers to the requests whose path and query hold the mark, until the returned source is set.</summary>
+    public TaskCompletionSource Hold(string mark) => _held[mark] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public async Task DisposeAsync()
     {
+        await _slow.DisposeAsync();
         await App.DisposeAsync();
         Directory.Delete(UpdatesFolder, true);
     }
