@@ -45,7 +45,7 @@ public sealed class AccessControl : System.ComponentModel.INotifyPropertyChanged
         string.IsNullOrEmpty(code) ? "" : (_roles.FirstOrDefault(r => r.Code == code)?.Name ?? code);
     /// <summary>Коды из серверного справочника (Req#11) — для прав/корзины/календаря/сводки (Req#11.3).</summary>
     public string[] RoleCodes(string? keep = null) =>
-        _roles.Select(r => r.Code).Union(string.IsNullOrEmpty(keep) ? [] : [keep]).ToArray();
+        _roles.Select(r => r.Code).ToArray();
 
     /// <summary>
     /// These properties only wrap Can; Apply raises a change for all of them at once.
