@@ -5,7 +5,7 @@ using FurnitureCrm.Core.Services;
 namespace FurnitureCrm.Desktop.Services;
 
 /// <summary>
-/// Текущие права входа (Req#11): набор ключей с бэкенда и справочник ролей.
+/// Текущие права входа: набор ключей с бэкенда и справочник ролей.
 /// </summary>
 public sealed class AccessControl : System.ComponentModel.INotifyPropertyChanged
 {
@@ -43,7 +43,7 @@ public sealed class AccessControl : System.ComponentModel.INotifyPropertyChanged
     /// </summary>
     public string RoleName(string code) =>
         string.IsNullOrEmpty(code) ? "" : (_roles.FirstOrDefault(r => r.Code == code)?.Name ?? code);
-    /// <summary>Коды из серверного справочника (Req#11) — для прав/корзины/календаря/сводки (Req#11.3).</summary>
+    /// <summary>Коды из серверного справочника — для прав/корзины/календаря/сводки.</summary>
     public string[] RoleCodes(string? keep = null) =>
         _roles.Select(r => r.Code).ToArray();
 

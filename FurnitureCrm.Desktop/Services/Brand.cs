@@ -5,7 +5,7 @@ using FurnitureCrm.Core.Services;
 namespace FurnitureCrm.Desktop.Services;
 
 /// <summary>
-/// Название компании-владельца (FurnitureCrm#11.4): тянется с сервера,
+/// Название компании-владельца: тянется с сервера,
 /// потребители — {Binding Name/Tagline/LoginTitle, Source={x:Static svc:Brand.Instance}}.
 /// При ошибке/пустом ответе остаётся fallback.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Text;
 namespace FurnitureCrm.Desktop.Services;
 
 /// <summary>
-/// Выгрузка таблиц в CSV под Excel по карточке 5.18: разделитель «;», UTF-8 с BOM,
+/// Выгрузка таблиц в CSV под Excel: разделитель «;», UTF-8 с BOM,
 /// даты dd.MM.yyyy. Формулы не пишем: значения уже посчитанные.
 /// </summary>
 public static class CsvExporter

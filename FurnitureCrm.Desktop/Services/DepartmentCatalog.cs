@@ -5,7 +5,7 @@ using FurnitureCrm.Core.Services;
 namespace FurnitureCrm.Desktop.Services;
 
 /// <summary>
-/// Кэшированный справочник цехов (Req#18.K1).
+/// Кэшированный справочник цехов.
 /// Источник — ApiService.GetDepartmentsAsync, фоллбэк при отсутствии данных — прежние обивка+пошив.
 /// «Управление» — не цех, в список не входит и выбирается по коду "management" дополнительно.
 /// </summary>

@@ -4,7 +4,7 @@ using FurnitureCrm.Desktop.Controls;
 namespace FurnitureCrm.Desktop.Services;
 
 /// <summary>
-/// Заменяет MessageBox.Show (рекомендации 5.7, 5.8, пп.35–36.1): диалоги через
+/// Заменяет MessageBox.Show: диалоги через
 /// MaterialDesignThemes.DialogHost в фирменном стиле, с иконкой и цветом.
 /// </summary>
 public static class DialogService

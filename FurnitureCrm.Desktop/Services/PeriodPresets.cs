@@ -1,7 +1,7 @@
 namespace FurnitureCrm.Desktop.Services;
 
 /// <summary>
-/// Общие диапазоны периодов (5.16).
+/// Общие диапазоны периодов.
 /// </summary>
 public static class PeriodPresets
 {
@@ -12,7 +12,7 @@ public static class PeriodPresets
     };
 
     /// <summary>
-    /// Предыдущий период для сравнения (FurnitureCrm#21): те же дни прошлого месяца /
+    /// Предыдущий период для сравнения: те же дни прошлого месяца /
     /// квартала / года; для «Прошлый месяц» — целый месяц до него.
     /// Для остальных периодов — null, сравнения нет.
     /// </summary>
