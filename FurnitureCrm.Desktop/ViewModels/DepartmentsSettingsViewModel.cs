@@ -246,8 +246,7 @@ public class DepartmentsSettingsViewModel : ViewModelBase
             await _api.DeleteDepartmentAsync(row.Code!);
             Rows.Remove(row);
 
-            var catalog = DepartmentCatalog.Instance;
-            catalog.Apply(await _api.GetDepartmentsAsync(includeInactive: true));
+            DepartmentCatalog.Instance.Apply(await _api.GetDepartmentsAsync(includeInactive: true));
             SetStatus("Цех удалён.", false);
         }
         catch (Exception ex)

@@ -222,7 +222,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             // Non-numeric text and empty text both give null, with no error. For income this
             // becomes "enter the order number"; for expenses a mistyped number is silently
             // dropped.
-            int? orderId = OrderIdText is string orderIdStr && int.TryParse(orderIdStr, out var parsedOrderId) ? parsedOrderId : (int?)null;
+            int? orderId = OrderIdText is string orderIdStr && int.TryParse(orderIdStr, out var parsedOrderId) ? parsedOrderId : null;
 
             if (Mode == FinanceEntryMode.Income && !orderId.HasValue)
             {

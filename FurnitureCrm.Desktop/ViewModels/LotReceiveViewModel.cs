@@ -169,8 +169,7 @@ public class LotReceiveViewModel : ViewModelBase
     {
         try
         {
-            var items = await _apiService.GetStockItemsAsync(null, null, false);
-            _allItems = items;
+            _allItems = await _apiService.GetStockItemsAsync(null, null, false);
             ApplyItemFilter();
 
             if (selectItemId.HasValue)

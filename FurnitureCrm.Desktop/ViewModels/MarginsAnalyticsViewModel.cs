@@ -63,7 +63,7 @@ public class MarginsAnalyticsViewModel : ViewModelBase
             decimal marg = r.GetProperty("margin").GetDecimal();
             bool hasMat = r.GetProperty("has_materials_data").GetBoolean();
             string status = r.GetProperty("status").GetString() ?? "";
-            var row = new Dictionary<string, object?>
+            return new Dictionary<string, object?>
             {
                 ["id"] = r.GetProperty("id").GetDecimal(),
                 ["client"] = r.TryGetProperty("client_name", out var cn) && cn.ValueKind == JsonValueKind.String ? cn.GetString() : "",
@@ -80,7 +80,6 @@ public class MarginsAnalyticsViewModel : ViewModelBase
                 ["note"] = price <= 0 ? "цена не указана" : (hasMat ? "" : "материалы не учтены"),
                 ["_state"] = price > 0 && marg < 0 ? 2 : (price > 0 && !hasMat ? 1 : 0),
             };
-            return row;
         });
 
         var t = d.GetProperty("totals");

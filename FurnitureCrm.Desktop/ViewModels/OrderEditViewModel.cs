@@ -81,8 +81,8 @@ namespace FurnitureCrm.Desktop.ViewModels
 
             SaveCommand = new RelayCommand(async _ => await SaveAsync(), _ => !IsSaving);
             CancelCommand = new RelayCommand(_ => Cancelled?.Invoke(this, EventArgs.Empty));
-            TogglePrepaymentStatusCommand = new RelayCommand(async _ => await TogglePaymentStatusAsync("prepayment_status"), _ => IsEditMode);
-            ToggleRemainderStatusCommand = new RelayCommand(async _ => await ToggleRemainderStatusInternal(), _ => IsEditMode);
+            TogglePrepaymentStatusCommand = new RelayCommand(async _ => await TogglePrepaymentStatusAsync("prepayment_status"), _ => IsEditMode);
+            ToggleRemainderStatusCommand = new RelayCommand(async _ => await ToggleRemainderStatusAsync(), _ => IsEditMode);
             AddTaskCommand = new RelayCommand(async _ => await AddTaskAsync(), _ => !_isAddingTask);
             PrintCommand = new RelayCommand<string>(async kind => await PrintAsync(kind), _ => IsEditMode && !_isPrinting);
 
@@ -536,7 +536,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
         }
 
-        private async Task TogglePaymentStatusAsync(string field)
+        private async Task TogglePrepaymentStatusAsync(string field)
         {
             if (_originalOrder is null) return;
             // 'paid' is set explicitly by checking the box. A toggle from
@@ -556,7 +556,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
         }
 
-        private async Task ToggleRemainderStatusInternal()
+        private async Task ToggleRemainderStatusAsync()
         {
             if (_originalOrder is null) return;
             // This uses the same flip rule as the prepayment toggle: "paid" becomes "unpaid", and

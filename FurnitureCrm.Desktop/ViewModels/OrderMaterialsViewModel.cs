@@ -126,8 +126,7 @@ namespace FurnitureCrm.Desktop.ViewModels
 
             try
             {
-                var catalog = await _apiService.GetStockItemsAsync();
-                Catalog = catalog;
+                Catalog = await _apiService.GetStockItemsAsync();
             }
             catch
             {

@@ -59,19 +59,19 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
                 new StackedColumnSeries<double>
                 {
                     Name = "В работе",
-                    Values = depts.Select(x => (double)Jz(x, "in_progress")).ToArray(),
+                    Values = depts.Select(x => (double)IntOrZero(x, "in_progress")).ToArray(),
                     Fill = ChartKit.Fill("#28A745"), MaxBarWidth = 60,
                 },
                 new StackedColumnSeries<double>
                 {
                     Name = "Ожидают",
-                    Values = depts.Select(x => (double)Jz(x, "pending")).ToArray(),
+                    Values = depts.Select(x => (double)IntOrZero(x, "pending")).ToArray(),
                     Fill = ChartKit.Fill("#2E86DE"), MaxBarWidth = 60,
                 },
                 new StackedColumnSeries<double>
                 {
                     Name = "Проблемы",
-                    Values = depts.Select(x => (double)Jz(x, "problems")).ToArray(),
+                    Values = depts.Select(x => (double)IntOrZero(x, "problems")).ToArray(),
                     Fill = ChartKit.Fill("#DC3545"), MaxBarWidth = 60,
                 },
             ];
@@ -87,7 +87,7 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
                 new RowSeries<double>
                 {
                     Name = "Открытых заданий",
-                    Values = mastersTop.Select(m => (double)Jz(m, "open_tasks")).Reverse().ToArray(),
+                    Values = mastersTop.Select(m => (double)IntOrZero(m, "open_tasks")).Reverse().ToArray(),
                     Fill = ChartKit.Fill("#2E86DE"), MaxBarWidth = 22,
                     XToolTipLabelFormatter = p => StaffAnalyticsViewModel.RowName(masterNames, p),
                     YToolTipLabelFormatter = p => $"{p.Coordinate.PrimaryValue:0}",
@@ -97,15 +97,15 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
             // Builds one table row; overdue selects between the overdue and the due-soon layout.
             // "late" is null for due-soon rows, and days_left is read only when overdue is false
             // and not all tasks are done.
-            static Dictionary<string, object?> L(JsonElement r, bool overdue)
+            static Dictionary<string, object?> BuildRow(JsonElement r, bool overdue)
             {
                 bool allDone = r.GetProperty("all_tasks_done").GetBoolean();
                 string status = r.GetProperty("status").GetString() ?? "";
                 // Deadline is parsed with the invariant culture and cut to the date; an unparsable
                 // string gives null, which leaves the "dd.MM.yyyy" cell empty.
                 DateTime? deadline = DateTime.TryParse(r.GetProperty("deadline").GetString(),
-                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dld)
-                    ? dld.Date : null;
+                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsed)
+                    ? parsed.Date : null;
                 return new Dictionary<string, object?>
                 {
                     ["id"] = r.GetProperty("id").GetDecimal(),
@@ -113,7 +113,7 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
                     ["deadline"] = deadline,
                     ["late"] = overdue ? r.GetProperty("days_overdue").GetDecimal() : null,
                     ["status"] = StatusNames.GetValueOrDefault(status, status),
-                    ["tasks"] = $"{Jz(r, "tasks_done")} из {Jz(r, "tasks_total")}",
+                    ["tasks"] = $"{IntOrZero(r, "tasks_done")} из {IntOrZero(r, "tasks_total")}",
                     ["manager"] = r.TryGetProperty("manager_name", out var mn) && mn.ValueKind == JsonValueKind.String ? mn.GetString() : "",
                     ["note"] = allDone ? "все задания выполнены — закрыть заказ?"
                                : overdue ? "" : $"осталось дней: {r.GetProperty("days_left").GetInt32()}",
@@ -134,13 +134,13 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
             };
 
             var t = d.GetProperty("totals");
-            Overdue.Fill(columns, d.GetProperty("overdue").EnumerateArray().Select(r => L(r, true)),
-                $"Просрочено заказов: {Jz(t, "overdue")}, из них все задания выполнены (нужно закрыть): {Jz(t, "overdue_ready_to_close")}");
+            Overdue.Fill(columns, d.GetProperty("overdue").EnumerateArray().Select(r => BuildRow(r, true)),
+                $"Просрочено заказов: {IntOrZero(t, "overdue")}, из них все задания выполнены (нужно закрыть): {IntOrZero(t, "overdue_ready_to_close")}");
 
-            Hot.Fill(columns, d.GetProperty("hot").EnumerateArray().Select(r => L(r, false)),
-                $"Срок сдачи в ближайшие дни: {Jz(t, "hot")}");
+            Hot.Fill(columns, d.GetProperty("hot").EnumerateArray().Select(r => BuildRow(r, false)),
+                $"Срок сдачи в ближайшие дни: {IntOrZero(t, "hot")}");
 
-            Summary = $"Открытых заданий (в работе + ожидают + проблемы): {Jz(t, "open_tasks")}";
+            Summary = $"Открытых заданий (в работе + ожидают + проблемы): {IntOrZero(t, "open_tasks")}";
             Status = "";
         }
         catch (System.Exception ex)
@@ -160,5 +160,5 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
     /// Missing, null or non-number fields read as 0 instead of throwing, so partial totals still
     /// render; GetInt32 still throws on a fractional or out-of-range number.
     /// </summary>
-    internal static int Jz(JsonElement e, string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
+    internal static int IntOrZero(JsonElement e, string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
 }
