@@ -33,7 +33,7 @@ public class MonthlyAnalyticsViewModel : ViewModelBase
     public ISeries[] Series { get => _series; private set => SetProperty(ref _series, value); }
     public Axis[] XAxes { get => _xAxes; private set => SetProperty(ref _xAxes, value); }
     public string Status { get => _status; private set => SetProperty(ref _status, value); }
-    public SolidColorPaint TextPaint { get; } = ChartKit.Text("#2C3E50");
+    public SolidColorPaint TextPaint { get; } = ChartKit.Text(ChartKit.Dark);
 
     private static string MoneyTip(ChartPoint p) =>
         ChartKit.Money(p.Coordinate.PrimaryValue);
@@ -67,21 +67,21 @@ public class MonthlyAnalyticsViewModel : ViewModelBase
                 {
                     Name = "Выручка",
                     Values = rows.Select(r => r.GetProperty("revenue").GetDouble()).ToArray(),
-                    Fill = ChartKit.Fill("#2E86DE"),
+                    Fill = ChartKit.Fill(ChartKit.Blue),
                     MaxBarWidth = 34, YToolTipLabelFormatter = MoneyTip
                 },
                 new ColumnSeries<double>
                 {
                     Name = "Оплачено",
                     Values = rows.Select(r => r.GetProperty("paid").GetDouble()).ToArray(),
-                    Fill = ChartKit.Fill("#28A745"),
+                    Fill = ChartKit.Fill(ChartKit.Green),
                     MaxBarWidth = 34, YToolTipLabelFormatter = MoneyTip
                 },
                 new ColumnSeries<double>
                 {
                     Name = "Расходы",
                     Values = rows.Select(r => r.GetProperty("expenses").GetDouble()).ToArray(),
-                    Fill = ChartKit.Fill("#E67E22"),
+                    Fill = ChartKit.Fill(ChartKit.Orange),
                     MaxBarWidth = 34, YToolTipLabelFormatter = MoneyTip
                 },
                 new LineSeries<double>
@@ -89,9 +89,9 @@ public class MonthlyAnalyticsViewModel : ViewModelBase
                     Name = "Результат (оценка)",
                     Values = rows.Select(r => r.GetProperty("result").GetDouble()).ToArray(),
                     Fill = null,
-                    Stroke = ChartKit.Line("#2C3E50", 3f),
+                    Stroke = ChartKit.Line(ChartKit.Dark, 3f),
                     GeometrySize = 9,
-                    GeometryStroke = ChartKit.Line("#2C3E50", 3f),
+                    GeometryStroke = ChartKit.Line(ChartKit.Dark, 3f),
                     GeometryFill = ChartKit.Fill("#FFFFFF"),
                     LineSmoothness = 0, YToolTipLabelFormatter = MoneyTip
                 }
@@ -120,7 +120,7 @@ public class MonthlyAnalyticsViewModel : ViewModelBase
                     ["materials"] = r.GetProperty("materials").GetDecimal(),
                     ["other"] = r.GetProperty("other").GetDecimal(),
                     ["result"] = r.GetProperty("result").GetDecimal(),
-                    ["_state"] = r.GetProperty("result").GetDecimal() < 0 ? 2 : 0
+                    [ReportViewModelBase.StateKey] = r.GetProperty("result").GetDecimal() < 0 ? 2 : 0
                 }),
                 $"За 12 месяцев: заказов {json.GetProperty("totals").GetProperty("orders_count").GetInt32()} · выручка {json.GetProperty("totals").GetProperty("revenue").GetDouble():N0} ₽ · " +
                 $"оплачено {json.GetProperty("totals").GetProperty("paid").GetDouble():N0} ₽ · " +
@@ -142,7 +142,7 @@ public class StaffAnalyticsViewModel : ViewModelBase
     private Axis[] _xAxes = ChartKit.MoneyAxis();
     private string _status = "";
 
-    public SolidColorPaint TextPaint { get; } = ChartKit.Text("#2C3E50");
+    public SolidColorPaint TextPaint { get; } = ChartKit.Text(ChartKit.Dark);
 
     public StaffAnalyticsViewModel(ApiService api)
     {
@@ -211,7 +211,7 @@ public class StaffAnalyticsViewModel : ViewModelBase
                 {
                     Name = "Заработок",
                     Values = top.Select(m => m.GetProperty("earned").GetDouble()).Reverse().ToArray(),
-                    Fill = ChartKit.Fill("#2E86DE"),
+                    Fill = ChartKit.Fill(ChartKit.Blue),
                     MaxBarWidth = 26,
                     XToolTipLabelFormatter = p => RowName(names, p),
                     YToolTipLabelFormatter = p => ChartKit.Money(p.Coordinate.PrimaryValue)
@@ -239,7 +239,7 @@ public class StaffAnalyticsViewModel : ViewModelBase
                     ["earned"] = m.GetProperty("earned").GetDecimal(),
                     ["days"] = m.TryGetProperty("avg_days", out var a) && a.ValueKind == JsonValueKind.Number
                         ? a.GetDecimal() : (decimal?)null,
-                    ["_state"] = 0
+                    [ReportViewModelBase.StateKey] = 0
                 }),
                 $"Выполнено заданий: {json.GetProperty("totals").GetProperty("tasks_completed").GetInt32()} · " +
                 $"заработок цехов: {json.GetProperty("totals").GetProperty("earned").GetDouble():N0} ₽");
@@ -260,7 +260,7 @@ public class StaffAnalyticsViewModel : ViewModelBase
                     ["revenue"] = m.GetProperty("revenue").GetDecimal(),
                     ["paid"] = m.GetProperty("paid").GetDecimal(),
                     ["avg"] = m.GetProperty("avg_check").GetDecimal(),
-                    ["_state"] = 0
+                    [ReportViewModelBase.StateKey] = 0
                 }), $"Менеджеров: {managers.Count}");
 
             // The empty-data message appears only when both lists are empty; otherwise the status

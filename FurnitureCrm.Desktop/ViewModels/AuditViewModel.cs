@@ -81,7 +81,7 @@ public class AuditViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await Services.DialogService.ShowErrorAsync("MainDialog",
+            await Services.DialogService.ShowErrorAsync(Services.DialogService.MainIdentifier,
                 $"Ошибка загрузки сотрудников:\n{ex.Message}", "Ошибка");
         }
     }
@@ -115,7 +115,7 @@ public class AuditViewModel : ViewModelBase
             // The status is cleared before the dialog, so the screen does not keep showing the
             // "loading" text after a failure.
             StatusText = "";
-            await Services.DialogService.ShowErrorAsync("MainDialog",
+            await Services.DialogService.ShowErrorAsync(Services.DialogService.MainIdentifier,
                 $"Ошибка загрузки журнала аудита:\n{ex.Message}", "Ошибка");
         }
         finally

@@ -89,7 +89,7 @@ public class ClientsViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusText = "";
-            await Services.DialogService.ShowErrorAsync("MainDialog",
+            await Services.DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                 $"Ошибка загрузки клиентов:\n{ex.Message}", "Ошибка");
         }
         finally

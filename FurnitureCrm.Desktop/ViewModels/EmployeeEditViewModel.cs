@@ -22,7 +22,7 @@ namespace FurnitureCrm.Desktop.ViewModels
         public event EventHandler? Cancelled;
 
         private string _name = "";
-        private string _department = "management";
+        private string _department = DepartmentCatalog.Management;
         private string? _phone;
         private string _username = "";
         private string _password = "";
@@ -47,7 +47,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             // is always appended as the last option. Appending it here means it is offered even if
             // the catalog does not list it.
             DepartmentOptions = DepartmentCatalog.Instance.WorkshopCodes(existing?.Department)
-                .Concat(new[] { "management" }).ToArray();
+                .Concat(new[] { DepartmentCatalog.Management }).ToArray();
 
             // In create mode the fields keep their defaults: department "management", role
             // "master", active, empty name, login and password.

@@ -21,7 +21,7 @@ namespace FurnitureCrm.Desktop.ViewModels
         /// "all" is a sentinel meaning no department filter; LoadAsync turns it into a null
         /// department for the service.
         /// </summary>
-        private string _departmentFilter = "all";
+        private string _departmentFilter = DepartmentCatalog.All;
         private bool _includeInactive;
         private bool _isLoading;
         private string _statusText = "";
@@ -101,7 +101,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 StatusText = "⏳ Загрузка сотрудников...";
 
                 // Используем GetEmployeesAsync(department, includeInactive)
-                string? dept = DepartmentFilter == "all" ? null : DepartmentFilter;
+                string? dept = DepartmentFilter == DepartmentCatalog.All ? null : DepartmentFilter;
                 var employees = await _apiService.GetEmployeesAsync(dept, IncludeInactive);
                 if (load != _lastLoad) return;
 
@@ -118,7 +118,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             catch (Exception ex)
             {
                 StatusText = "";
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка загрузки сотрудников:\n{ex.Message}",
                     "Ошибка");
             }
@@ -180,7 +180,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка изменения статуса сотрудника:\n{ex.Message}",
                     "Ошибка");
             }

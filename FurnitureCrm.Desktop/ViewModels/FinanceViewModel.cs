@@ -176,7 +176,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка загрузки финансовых данных:\n{ex.Message}",
                     "Ошибка");
             }
@@ -207,7 +207,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             if (income == null || !IsAdmin) return;
 
             bool ok = await DialogService.ShowConfirmAsync(
-                            "MainDialog",
+                            DialogService.MainIdentifier,
                            $"Удалить оплату #{income.Id} на сумму {income.Amount} ₽?",
                             "Подтверждение");
 
@@ -222,7 +222,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка удаления оплаты:\n{ex.Message}",
                     "Ошибка");
             }
@@ -233,7 +233,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             if (expense == null || !IsAdmin) return;
 
             bool ok = await DialogService.ShowConfirmAsync(
-                "MainDialog",
+                DialogService.MainIdentifier,
                 $"Удалить расход #{expense.Id} на сумму {expense.Amount} ₽?",
                 "Подтверждение");
 
@@ -247,7 +247,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка удаления расхода:\n{ex.Message}",
                     "Ошибка");
             }
@@ -267,7 +267,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка отметки о выплате:\n{ex.Message}",
                     "Ошибка");
             }

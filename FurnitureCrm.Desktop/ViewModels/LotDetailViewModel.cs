@@ -117,7 +117,7 @@ public class LotDetailViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Ошибка");
         }
     }
 }

@@ -78,7 +78,7 @@ public class MarginsAnalyticsViewModel : ViewModelBase
                 ["margin"] = price > 0 ? marg : (object?)null,
                 ["pct"] = r.GetProperty("margin_pct").ValueKind == JsonValueKind.Number ? r.GetProperty("margin_pct").GetDecimal() : (object?)null,
                 ["note"] = price <= 0 ? "цена не указана" : (hasMat ? "" : "материалы не учтены"),
-                ["_state"] = price > 0 && marg < 0 ? 2 : (price > 0 && !hasMat ? 1 : 0),
+                [ReportViewModelBase.StateKey] = price > 0 && marg < 0 ? 2 : (price > 0 && !hasMat ? 1 : 0),
             };
         });
 

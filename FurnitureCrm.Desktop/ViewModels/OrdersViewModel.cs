@@ -150,7 +150,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             {
                 // An error leaves the previous orders in place; the latest load's finally block
                 // still resets IsLoading and the status text.
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     $"Ошибка загрузки заказов:\n{ex.Message}", "Ошибка");
             }
             finally

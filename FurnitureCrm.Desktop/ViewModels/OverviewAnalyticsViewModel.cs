@@ -18,7 +18,7 @@ public class OverviewAnalyticsViewModel : ViewModelBase
     private readonly ApiService _api;
 
     public ObservableCollection<MetricCard> Cards { get; } = new();
-    public SolidColorPaint TextPaint { get; } = ChartKit.Text("#2C3E50");
+    public SolidColorPaint TextPaint { get; } = ChartKit.Text(ChartKit.Dark);
 
     public OverviewAnalyticsViewModel(ApiService api) => _api = api;
 
@@ -126,7 +126,7 @@ public class OverviewAnalyticsViewModel : ViewModelBase
             // shares across the slices sum to 100%.
             double expenseTotal = works + materials + other;
             HasExpenses = expenseTotal > 0;
-            ExpenseSeries = new[] { ("Работы", works, "#2E86DE"), ("Материалы", materials, "#E67E22"), ("Прочее", other, "#8EA4B8") }
+            ExpenseSeries = new[] { ("Работы", works, ChartKit.Blue), ("Материалы", materials, ChartKit.Orange), ("Прочее", other, ChartKit.Grey) }
                 .Where(p => p.Item2 > 0)
                 .Select(p => (ISeries)new PieSeries<double>
                 {

@@ -142,7 +142,7 @@ public class StockInventoryViewModel : ViewModelBase
         {
             _suppressSelection = false;
             StatusText = "";
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Ошибка");
         }
     }
 
@@ -160,7 +160,7 @@ public class StockInventoryViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Ошибка");
         }
     }
 
@@ -291,7 +291,7 @@ public class StockInventoryViewModel : ViewModelBase
         catch (Exception ex)
         {
             _suppressSelection = false;
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Инвентаризация");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Инвентаризация");
         }
         finally
         {
@@ -325,7 +325,7 @@ public class StockInventoryViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Инвентаризация");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Инвентаризация");
             // After a failed confirm the detail is reloaded, since the server state may differ
             // from what is shown.
             await LoadDetailAsync(Selected);
@@ -366,7 +366,7 @@ public class StockInventoryViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Инвентаризация");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Инвентаризация");
         }
         finally
         {

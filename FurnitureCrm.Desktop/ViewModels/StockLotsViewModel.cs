@@ -120,7 +120,7 @@ public class StockLotsViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusText = "";
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Ошибка");
         }
         finally
         {
@@ -143,7 +143,7 @@ public class StockLotsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Ошибка");
         }
     }
 
@@ -166,7 +166,7 @@ public class StockLotsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+            await DialogService.ShowErrorAsync(DialogService.MainIdentifier, ex.Message, "Ошибка");
         }
     }
 }

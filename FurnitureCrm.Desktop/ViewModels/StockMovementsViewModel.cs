@@ -89,7 +89,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 // On failure _all keeps the previous batch, so the grid still shows old data while
                 // the error dialog is up.
                 StatusText = "";
-                await Desktop.Services.DialogService.ShowErrorAsync("MainDialog", ex.Message, "Ошибка");
+                await Desktop.Services.DialogService.ShowErrorAsync(Desktop.Services.DialogService.MainIdentifier, ex.Message, "Ошибка");
             }
             finally
             {

@@ -111,7 +111,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog",
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier,
                     "Ошибка загрузки категорий склада:\n" + ex.Message, "Ошибка");
             }
 
@@ -141,7 +141,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             catch (Exception ex)
             {
                 StatusText = "";
-                await DialogService.ShowErrorAsync("MainDialog", "Ошибка загрузки номенклатуры:\n" + ex.Message, "Ошибка");
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier, "Ошибка загрузки номенклатуры:\n" + ex.Message, "Ошибка");
             }
             finally
             {

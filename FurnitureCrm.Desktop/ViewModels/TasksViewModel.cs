@@ -15,7 +15,7 @@ namespace FurnitureCrm.Desktop.ViewModels
         /// <summary>
         /// "all" is a client-side marker for no filter; LoadAsync sends null instead of it.
         /// </summary>
-        private string _departmentFilter = "all";
+        private string _departmentFilter = DepartmentCatalog.All;
         private string _statusFilter = "all";
         private string _statusText = "";
 
@@ -94,7 +94,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 StatusText = "⏳ Загрузка заданий...";
 
                 // The server is never sent "all"; a null value drops the filter.
-                string? dept = DepartmentFilter == "all" ? null : DepartmentFilter;
+                string? dept = DepartmentFilter == DepartmentCatalog.All ? null : DepartmentFilter;
                 string? status = StatusFilter == "all" ? null : StatusFilter;
 
                 var data = await _apiService.GetTasksAsync(dept, status);
@@ -111,7 +111,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             catch (Exception ex)
             {
                 StatusText = "";
-                await DialogService.ShowErrorAsync("MainDialog", "Ошибка загрузки заданий:\n" + ex.Message, "Ошибка");
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier, "Ошибка загрузки заданий:\n" + ex.Message, "Ошибка");
             }
             finally
             {
@@ -132,7 +132,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog", "Ошибка начала задания:\n" + ex.Message, "Ошибка");
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier, "Ошибка начала задания:\n" + ex.Message, "Ошибка");
             }
         }
 
@@ -147,7 +147,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("MainDialog", "Ошибка завершения задания:\n" + ex.Message, "Ошибка");
+                await DialogService.ShowErrorAsync(DialogService.MainIdentifier, "Ошибка завершения задания:\n" + ex.Message, "Ошибка");
             }
         }
     }

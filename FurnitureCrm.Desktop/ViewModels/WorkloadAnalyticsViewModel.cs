@@ -21,7 +21,7 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
     private string _summary = "";
 
     public Axis[] CountAxes { get; } = ChartKit.CountAxis();
-    public SolidColorPaint TextPaint { get; } = ChartKit.Text("#2C3E50");
+    public SolidColorPaint TextPaint { get; } = ChartKit.Text(ChartKit.Dark);
 
     public WorkloadAnalyticsViewModel(ApiService api)
     {
@@ -60,19 +60,19 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
                 {
                     Name = "В работе",
                     Values = depts.Select(x => (double)IntOrZero(x, "in_progress")).ToArray(),
-                    Fill = ChartKit.Fill("#28A745"), MaxBarWidth = 60,
+                    Fill = ChartKit.Fill(ChartKit.Green), MaxBarWidth = 60,
                 },
                 new StackedColumnSeries<double>
                 {
                     Name = "Ожидают",
                     Values = depts.Select(x => (double)IntOrZero(x, "pending")).ToArray(),
-                    Fill = ChartKit.Fill("#2E86DE"), MaxBarWidth = 60,
+                    Fill = ChartKit.Fill(ChartKit.Blue), MaxBarWidth = 60,
                 },
                 new StackedColumnSeries<double>
                 {
                     Name = "Проблемы",
                     Values = depts.Select(x => (double)IntOrZero(x, "problems")).ToArray(),
-                    Fill = ChartKit.Fill("#DC3545"), MaxBarWidth = 60,
+                    Fill = ChartKit.Fill(ChartKit.Red), MaxBarWidth = 60,
                 },
             ];
 
@@ -88,7 +88,7 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
                 {
                     Name = "Открытых заданий",
                     Values = mastersTop.Select(m => (double)IntOrZero(m, "open_tasks")).Reverse().ToArray(),
-                    Fill = ChartKit.Fill("#2E86DE"), MaxBarWidth = 22,
+                    Fill = ChartKit.Fill(ChartKit.Blue), MaxBarWidth = 22,
                     XToolTipLabelFormatter = p => StaffAnalyticsViewModel.RowName(masterNames, p),
                     YToolTipLabelFormatter = p => $"{p.Coordinate.PrimaryValue:0}",
                 },
@@ -117,7 +117,7 @@ public class WorkloadAnalyticsViewModel : ViewModelBase
                     ["manager"] = r.TryGetProperty("manager_name", out var mn) && mn.ValueKind == JsonValueKind.String ? mn.GetString() : "",
                     ["note"] = allDone ? "все задания выполнены — закрыть заказ?"
                                : overdue ? "" : $"осталось дней: {r.GetProperty("days_left").GetInt32()}",
-                    ["_state"] = overdue ? (allDone ? 1 : 2) : 1,
+                    [ReportViewModelBase.StateKey] = overdue ? (allDone ? 1 : 2) : 1,
                 };
             }
 

@@ -77,7 +77,7 @@ namespace FurnitureCrm.Desktop.Views
                 _downloadCompleted = true;
                 OnPropertyChanged(nameof(ProgressText));
 
-                var confirmed = await DialogService.ShowConfirmAsync("UpdateDialog", "Обновление скачано. Закрыть приложение для установки?", "Готово");
+                var confirmed = await DialogService.ShowConfirmAsync(DialogService.UpdateIdentifier, "Обновление скачано. Закрыть приложение для установки?", "Готово");
                 if (confirmed)
                 {
                     Process.Start(installerPath);
@@ -91,7 +91,7 @@ namespace FurnitureCrm.Desktop.Views
             }
             catch (Exception ex)
             {
-                await DialogService.ShowErrorAsync("UpdateDialog", $"Ошибка загрузки обновления:\n{ex.Message}", "Ошибка");
+                await DialogService.ShowErrorAsync(DialogService.UpdateIdentifier, $"Ошибка загрузки обновления:\n{ex.Message}", "Ошибка");
                 ShowUpdateButton = true;
                 _isDownloading = false;
                 OnPropertyChanged(nameof(ProgressText));
@@ -100,7 +100,7 @@ namespace FurnitureCrm.Desktop.Views
 
         private async Task Skip()
         {
-            var confirmed = await DialogService.ShowConfirmAsync("UpdateDialog", "Вы действительно хотите пропустить это обновление?", "Пропуск");
+            var confirmed = await DialogService.ShowConfirmAsync(DialogService.UpdateIdentifier, "Вы действительно хотите пропустить это обновление?", "Пропуск");
             if (confirmed)
             {
                 DialogResult = false;

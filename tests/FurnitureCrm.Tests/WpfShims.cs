@@ -70,6 +70,8 @@ namespace FurnitureCrm.Desktop.Services
     /// <summary>The dialogs answer at once: an error is passed over, a question is answered no.</summary>
     public static class DialogService
     {
+        public const string MainIdentifier = "MainDialog";
+
         public static Task ShowErrorAsync(string identifier, string message, string title = "Ошибка") => Task.CompletedTask;
 
         public static Task<bool> ShowConfirmAsync(string identifier, string message, string title = "Подтверждение") =>
