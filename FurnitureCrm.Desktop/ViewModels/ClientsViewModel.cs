@@ -89,7 +89,7 @@ public class ClientsViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusText = "";
-            await Services.DialogService.ShowErrorAsync(DialogService.MainIdentifier,
+            await Services.DialogService.ShowErrorAsync(Services.DialogService.MainIdentifier,
                 $"Ошибка загрузки клиентов:\n{ex.Message}", "Ошибка");
         }
         finally

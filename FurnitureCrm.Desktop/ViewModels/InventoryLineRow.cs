@@ -1,13 +1,5 @@
-using System.Collections.ObjectModel;
-using System.Windows;
-using System.Windows.Input;
-using FurnitureCrm.Core.Models;
-using FurnitureCrm.Core.Services;
-using FurnitureCrm.Desktop.Services;
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 
 namespace FurnitureCrm.Desktop.ViewModels
 {

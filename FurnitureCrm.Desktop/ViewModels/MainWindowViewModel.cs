@@ -259,7 +259,7 @@ public class MainWindowViewModel : ViewModelBase
     private async Task LogoutAsync()
     {
         var confirmed = await Services.DialogService.ShowConfirmAsync(
-            DialogService.MainIdentifier, "Вы уверены, что хотите выйти?", "Выход");
+            Services.DialogService.MainIdentifier, "Вы уверены, что хотите выйти?", "Выход");
         if (confirmed)
         {
             // Unsubscribe before closing so an expiry during the switch to login does not open a
@@ -285,7 +285,7 @@ public class MainWindowViewModel : ViewModelBase
     private async Task HandleSessionExpiredAsync()
     {
         await Services.DialogService.ShowErrorAsync(
-            DialogService.MainIdentifier, "Сессия истекла, войдите снова", "Сессия истекла");
+            Services.DialogService.MainIdentifier, "Сессия истекла, войдите снова", "Сессия истекла");
         new LoginWindow(_apiService).Show();
         System.Windows.Application.Current.Windows[0]?.Close();
     }
