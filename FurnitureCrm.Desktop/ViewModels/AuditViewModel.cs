@@ -66,9 +66,6 @@ public class AuditViewModel : ViewModelBase
 
     public ICommand RefreshCommand { get; }
 
-    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-    private int _lastLoad;
-
     private async Task LoadEmployeesAsync()
     {
         try
@@ -92,7 +89,7 @@ public class AuditViewModel : ViewModelBase
     /// </summary>
     private async Task LoadAsync()
     {
-        var load = ++_lastLoad;
+        var load = StartLoad();
         try
         {
             IsLoading = true;
@@ -104,7 +101,7 @@ public class AuditViewModel : ViewModelBase
                 fromDate: FromDate,
                 toDate: ToDate,
                 employeeId: SelectedEmployee?.Id);
-            if (load != _lastLoad) return;
+            if (!IsLatestLoad(load)) return;
             Entries.Clear();
             foreach (var e in entries)
                 Entries.Add(e);
@@ -120,7 +117,7 @@ public class AuditViewModel : ViewModelBase
         }
         finally
         {
-            if (load == _lastLoad) IsLoading = false;
+            if (IsLatestLoad(load)) IsLoading = false;
         }
     }
 }

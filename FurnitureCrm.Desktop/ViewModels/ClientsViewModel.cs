@@ -22,8 +22,6 @@ public class ClientsViewModel : ViewModelBase
     private string _searchText = "";
     private bool _isLoading;
     private string _statusText = "";
-    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-    private int _lastLoad;
 
     public ClientsViewModel(ApiService apiService, string currentUserRole)
     {
@@ -69,7 +67,7 @@ public class ClientsViewModel : ViewModelBase
 
     private async Task LoadAsync()
     {
-        var load = ++_lastLoad;
+        var load = StartLoad();
         try
         {
             IsLoading = true;
@@ -79,7 +77,7 @@ public class ClientsViewModel : ViewModelBase
             var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText;
 
             var clients = await _apiService.GetClientsAsync(search);
-            if (load != _lastLoad) return;
+            if (!IsLatestLoad(load)) return;
             Clients.Clear();
             foreach (var client in clients)
                 Clients.Add(client);
@@ -94,7 +92,7 @@ public class ClientsViewModel : ViewModelBase
         }
         finally
         {
-            if (load == _lastLoad) IsLoading = false;
+            if (IsLatestLoad(load)) IsLoading = false;
         }
     }
 

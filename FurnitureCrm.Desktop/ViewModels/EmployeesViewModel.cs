@@ -89,12 +89,9 @@ namespace FurnitureCrm.Desktop.ViewModels
             LoadAsync();
         }
 
-        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-        private int _lastLoad;
-
         private async Task LoadAsync()
         {
-            var load = ++_lastLoad;
+            var load = StartLoad();
             try
             {
                 IsLoading = true;
@@ -103,7 +100,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 // Используем GetEmployeesAsync(department, includeInactive)
                 string? dept = DepartmentFilter == DepartmentCatalog.All ? null : DepartmentFilter;
                 var employees = await _apiService.GetEmployeesAsync(dept, IncludeInactive);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
 
                 // The existing collection is cleared and refilled instead of being replaced, so
                 // bindings keep pointing at the same instance.
@@ -124,7 +121,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                if (load == _lastLoad) IsLoading = false;
+                if (IsLatestLoad(load)) IsLoading = false;
             }
         }
 

@@ -45,8 +45,6 @@ namespace FurnitureCrm.Desktop.ViewModels
         }
 
         // ========== Loading ==========
-        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-        private int _lastLoad;
         private bool _isLoading;
         public bool IsLoading
         {
@@ -134,13 +132,13 @@ namespace FurnitureCrm.Desktop.ViewModels
         // ========== Загрузка ==========
         private async Task LoadAllAsync()
         {
-            var load = ++_lastLoad;
+            var load = StartLoad();
             try
             {
                 IsLoading = true;
                 // Load summary
                 var summary = await _apiService.GetFinanceSummaryAsync(FromDate, ToDate);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
                 // A null summary keeps the previous totals on screen, while the lists below are
                 // still refreshed.
                 if (summary != null)
@@ -155,21 +153,21 @@ namespace FurnitureCrm.Desktop.ViewModels
 
                 // Load Income list
                 var incomes = await _apiService.GetIncomeAsync(FromDate, ToDate);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
                 IncomeList.Clear();
                 foreach (var i in incomes)
                     IncomeList.Add(i);
 
                 // Load Expense list
                 var expenses = await _apiService.GetExpensesAsync(FromDate, ToDate);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
                 ExpenseList.Clear();
                 foreach (var e in expenses)
                     ExpenseList.Add(e);
 
                 // Load Salary list
                 var salaries = await _apiService.GetSalariesAsync(FromDate, ToDate);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
                 SalaryList.Clear();
                 foreach (var s in salaries)
                     SalaryList.Add(s);
@@ -182,7 +180,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                if (load == _lastLoad) IsLoading = false;
+                if (IsLatestLoad(load)) IsLoading = false;
             }
         }
         // ========== Добавление записи ==========

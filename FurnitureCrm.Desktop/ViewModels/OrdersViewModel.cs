@@ -22,8 +22,6 @@ namespace FurnitureCrm.Desktop.ViewModels
         private string _selectedStatusFilter = "all";
         private Order? _selectedOrder;
         private bool _disposed;
-        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-        private int _lastLoad;
 
         public string[] StatusFilters { get; } = {
             "all", "new", "in_progress", "ready", "delivered", "completed"
@@ -121,7 +119,7 @@ namespace FurnitureCrm.Desktop.ViewModels
 
         public async Task LoadOrdersAsync()
         {
-            var load = ++_lastLoad;
+            var load = StartLoad();
             try
             {
                 IsLoading = true;
@@ -135,7 +133,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText;
 
                 var orders = await _apiService.GetOrdersAsync(status, search);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
 
                 // The same collection instance is refilled rather than replaced, so bindings to
                 // Orders stay attached.
@@ -155,7 +153,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                if (load == _lastLoad)
+                if (IsLatestLoad(load))
                 {
                     IsLoading = false;
                     OnPropertyChanged(nameof(StatusText));

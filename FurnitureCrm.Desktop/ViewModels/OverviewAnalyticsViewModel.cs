@@ -45,12 +45,9 @@ public class OverviewAnalyticsViewModel : ViewModelBase
 
     private static string Rub(double v) => v.ToString("N0", CultureInfo.CurrentCulture).Replace('\u00A0', ' ') + " ₽";
 
-    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-    private int _lastLoad;
-
     public async Task LoadAsync(string from, string to, string periodName)
     {
-        var load = ++_lastLoad;
+        var load = StartLoad();
         Status = "⏳ Загрузка...";
         try
         {
@@ -62,7 +59,7 @@ public class OverviewAnalyticsViewModel : ViewModelBase
                 new KeyValuePair<string, string>("prev_from", prev?.Item1),
                 new KeyValuePair<string, string>("prev_to", prev?.Item2)
             });
-            if (load != _lastLoad) return;
+            if (!IsLatestLoad(load)) return;
 
             var cur = data.GetProperty("current");
             var changes = data.GetProperty("changes");

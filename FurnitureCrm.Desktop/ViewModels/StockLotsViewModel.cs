@@ -98,18 +98,15 @@ public class StockLotsViewModel : ViewModelBase
     public ICommand ReceiveCommand { get; }
     public ICommand OpenLotCommand { get; }
 
-    /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-    private int _lastLoad;
-
     public async Task LoadAsync()
     {
-        var load = ++_lastLoad;
+        var load = StartLoad();
         try
         {
             IsLoading = true;
             StatusText = "⏳ Загрузка партий...";
             var items = await _apiService.GetStockLotsAsync(SelectedScope.Code, SearchText, ShowEmpty, null, null);
-            if (load != _lastLoad) return;
+            if (!IsLatestLoad(load)) return;
             // The same collection is refilled rather than replaced, so bindings to Lots stay
             // attached.
             Lots.Clear();
@@ -124,7 +121,7 @@ public class StockLotsViewModel : ViewModelBase
         }
         finally
         {
-            if (load == _lastLoad) IsLoading = false;
+            if (IsLatestLoad(load)) IsLoading = false;
         }
     }
 

@@ -23,8 +23,6 @@ namespace FurnitureCrm.Desktop.ViewModels
         private bool _showInactive;
         private bool _isLoading;
         private bool _initialized;
-        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-        private int _lastLoad;
 
         private System.Collections.ObjectModel.ObservableCollection<StockItem> _items = new();
         private StockCategory _selectedCategory = AllCategories;
@@ -123,7 +121,7 @@ namespace FurnitureCrm.Desktop.ViewModels
 
         private async Task LoadItemsAsync()
         {
-            var load = ++_lastLoad;
+            var load = StartLoad();
             try
             {
                 IsLoading = true;
@@ -131,7 +129,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 // Id 0 is sent as null, meaning no category filter.
                 int? categoryId = SelectedCategory.Id == 0 ? null : SelectedCategory.Id;
                 var data = await _apiService.GetStockItemsAsync(SearchText, categoryId, ShowInactive);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
                 // The same collection is refilled rather than replaced, so the view's binding
                 // keeps working. Of loads that overlap, only the latest fills it.
                 Items.Clear();
@@ -145,7 +143,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                if (load == _lastLoad) IsLoading = false;
+                if (IsLatestLoad(load)) IsLoading = false;
             }
         }
 

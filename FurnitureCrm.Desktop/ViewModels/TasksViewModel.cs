@@ -82,12 +82,9 @@ namespace FurnitureCrm.Desktop.ViewModels
         public ICommand StartCommand { get; }
         public ICommand CompleteCommand { get; }
 
-        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
-        private int _lastLoad;
-
         private async Task LoadAsync()
         {
-            var load = ++_lastLoad;
+            var load = StartLoad();
             try
             {
                 IsLoading = true;
@@ -98,7 +95,7 @@ namespace FurnitureCrm.Desktop.ViewModels
                 string? status = StatusFilter == "all" ? null : StatusFilter;
 
                 var data = await _apiService.GetTasksAsync(dept, status);
-                if (load != _lastLoad) return;
+                if (!IsLatestLoad(load)) return;
 
                 // Refilled in place so bindings to Tasks stay valid. Each filter change starts a
                 // new load without cancelling the previous one; only the latest fills the list.
@@ -115,7 +112,7 @@ namespace FurnitureCrm.Desktop.ViewModels
             }
             finally
             {
-                if (load == _lastLoad) IsLoading = false;
+                if (IsLatestLoad(load)) IsLoading = false;
             }
         }
 

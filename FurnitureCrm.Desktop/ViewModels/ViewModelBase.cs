@@ -26,5 +26,14 @@ namespace FurnitureCrm.Desktop.ViewModels
             OnPropertyChanged(propertyName);
             return true;
         }
+
+        /// <summary>Number of the latest load; an older one that answers later is dropped.</summary>
+        private int _lastLoad;
+
+        /// <summary>Starts a load: a view model whose loads can overlap fills itself from the latest only.</summary>
+        protected int StartLoad() => ++_lastLoad;
+
+        /// <summary>False once a later load has started.</summary>
+        protected bool IsLatestLoad(int load) => load == _lastLoad;
     }
 }
